@@ -5,9 +5,9 @@ using Microsoft.Build.Utilities;
 using SystemWrapper.IO;
 
 using elteNo.Utils;
-using DalrotroCore;
-using DalrotroCore.Code.Types;
-using DalrotroCore.Parsers;
+using HalwayiCore;
+using HalwayiCore.Code.Types;
+using HalwayiCore.Parsers;
 
 namespace elteNo
 {

@@ -1,6 +1,6 @@
 using System.IO;
 using Microsoft.Build.Framework;
-using DalrotroCore;
+using HalwayiCore;
 using System.Collections.Generic;
 
 namespace elteNo

@@ -4,11 +4,11 @@ using System.Linq;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 
-using DalrotroCore;
-using DalrotroCore.Features;
+using HalwayiCore;
+using HalwayiCore.Features;
 using SystemWrapper.IO;
 using elteNo.Utils;
-using DalrotroCore.Utils;
+using HalwayiCore.Utils;
 
 namespace elteNo
 {
@@ -330,9 +330,9 @@ namespace elteNo
 
         #region Targets, Variants and Platforms
 
-        private System.Collections.Generic.List<TargetInformation> parse_targets(ITaskItem[] targets)
+        private System.Collections.Generic.List<Utils.TargetInformation> parse_targets(ITaskItem[] targets)
         {
-            System.Collections.Generic.List<TargetInformation> output = new System.Collections.Generic.List<TargetInformation>();
+            System.Collections.Generic.List<Utils.TargetInformation> output = new System.Collections.Generic.List<Utils.TargetInformation>();
 
             foreach (ITaskItem target in targets)
             {
@@ -340,7 +340,7 @@ namespace elteNo
                 string variant = target.GetMetadata("Variant");
                 string platform = target.GetMetadata("Platform");
 
-                output.Add(new TargetInformation(name, variant, platform));
+                output.Add(new Utils.TargetInformation(name, variant, platform));
             }
 
             return output;
@@ -348,9 +348,9 @@ namespace elteNo
 
         private void print_targets(ITaskItem[] targets_item)
         {
-            System.Collections.Generic.List<TargetInformation> targets = parse_targets(targets_item);
+            System.Collections.Generic.List<Utils.TargetInformation> targets = parse_targets(targets_item);
 
-            foreach (TargetInformation ti in targets)
+            foreach (Utils.TargetInformation ti in targets)
             {
                 write_output(ti.Name + " (" + ti.Variant + "+" + ti.Platform + ")");
             }
@@ -358,9 +358,9 @@ namespace elteNo
 
         private void print_target_names(ITaskItem[] targets_item)
         {
-            System.Collections.Generic.List<TargetInformation> targets = parse_targets(targets_item);
+            System.Collections.Generic.List<Utils.TargetInformation> targets = parse_targets(targets_item);
 
-            foreach (TargetInformation ti in targets)
+            foreach (Utils.TargetInformation ti in targets)
             {
                 write_output(ti.Name);
             }
@@ -381,7 +381,7 @@ namespace elteNo
             write_output(targets_item.Length.ToString());
         }
 
-        private TargetInformation get_target(string name, ITaskItem[] targets_item)
+        private Utils.TargetInformation get_target(string name, ITaskItem[] targets_item)
         {
             return parse_targets(targets_item).Find(m => m.Name == name);
         }
@@ -533,7 +533,7 @@ namespace elteNo
         {
             if (!String.IsNullOrEmpty(selected_target))
             {
-                TargetInformation target_information = get_target(selected_target, targets_item);
+                Utils.TargetInformation target_information = get_target(selected_target, targets_item);
 
                 if (target_information != null)
                     write_output(target_information.ToString());

@@ -2,7 +2,7 @@ using System;
 
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
-using DalrotroCore.Utils;
+using HalwayiCore.Utils;
 using System.Linq;
 
 namespace elteNo

@@ -15,7 +15,7 @@ namespace elteNo
 
     using elteNo.Utils;
 
-    using DalrotroCore;
+    using HalwayiCore;
     using System.Linq;
 
     public class TargetParserTask : Microsoft.Build.Utilities.Task

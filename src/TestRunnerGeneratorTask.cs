@@ -15,8 +15,8 @@ using System.Collections.Generic;
 using SystemWrapper.Diagnostics;
 using SystemWrapper.IO;
 
-using DalrotroCore;
-using DalrotroCore.RubyRunner;
+using HalwayiCore;
+using HalwayiCore.RubyRunner;
 
 namespace elteNo
 {

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.Build.Framework;
-using DalrotroCore.Code.Types;
-using DalrotroCore.Parsers;
-using DalrotroCore.Parsers.Utils;
+using HalwayiCore.Code.Types;
+using HalwayiCore.Parsers;
+using HalwayiCore.Parsers.Utils;
 
 namespace elteNo.AutoMock
 {

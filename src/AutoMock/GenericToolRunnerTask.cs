@@ -5,8 +5,8 @@ using System.IO;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 using System.Threading;
-using DalrotroCore.Parsers.Utils;
-using DalrotroCore.Parsers;
+using HalwayiCore.Parsers.Utils;
+using HalwayiCore.Parsers;
 
 namespace elteNo.AutoMock
 {

@@ -8,7 +8,7 @@ using System.Threading;
 using elteNo.Utils;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
-using DalrotroCore.Transformers;
+using HalwayiCore.Transformers;
 
 namespace elteNo.Toolchains
 {

@@ -1,0 +1,13 @@
+/*
+ * Stand-in for the SystemWrapper package's DirectoryWrap: only the members the code calls, each
+ * handing on to System.IO.Directory.
+ */
+using System.IO;
+
+namespace SystemWrapper.IO
+{
+    public class DirectoryWrap
+    {
+        public bool Exists(string path) { return Directory.Exists(path); }
+    }
+}
