@@ -40,7 +40,7 @@ namespace elteNo
             string namespaceString = TestFile.Replace(foundRoot, "");
             namespaceString = namespaceString.Replace(Path.GetFileName(TestFile), "");
 
-            RelativeNamespace = namespaceString.Trim('\\');
+            RelativeNamespace = namespaceString.Trim('\\', '/');
 
             return true;
         }

@@ -70,7 +70,7 @@ namespace elteNo
                     value += " " + split[i];
 
                 if (string.IsNullOrEmpty(key) || string.IsNullOrWhiteSpace(value))
-                    throw new System.FormatException("Directive contains missing key\u000Balue: \"" + output + "\"");
+                    throw new System.FormatException("Directive contains missing key/value: \"" + output + "\"");
 
                 output = key + "=" + value;
             }
