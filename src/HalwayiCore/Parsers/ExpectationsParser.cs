@@ -1,5 +1,5 @@
 /*
- * Finds the test cases of a test file - functions "void <prefix>...(void)" with a body - and
+ * Finds the test cases of a test file - functions "[static] void <prefix>...(void)" with a body - and
  * the options of the comment right above each (a block comment, or the "//" lines there).
  */
 using System;
@@ -21,7 +21,7 @@ namespace HalwayiCore.Parsers
 
         public TestCaseExpectation[] ParseExpectations(string source, string test_prefix)
         {
-            Regex test_function = new Regex(@"\bvoid\s+(" + Regex.Escape(test_prefix) + @"\w*)\s*\(\s*(void)?\s*\)\s*\{");
+            Regex test_function = new Regex(@"(?m)^[ \t]*(static\s+)?void\s+(" + Regex.Escape(test_prefix) + @"\w*)\s*\(\s*(void)?\s*\)\s*\{");
             List<TestCaseExpectation> expectations = new List<TestCaseExpectation>();
 
             foreach (Match match in test_function.Matches(source))
@@ -31,7 +31,7 @@ namespace HalwayiCore.Parsers
                 foreach (ExecutableBlock block in c_parser.ParseExecutableBlocks(comment))
                     lines.AddRange(block.Lines);
 
-                expectations.Add(new TestCaseExpectation(match.Groups[1].Value, option_parser.ParseOptions(String.Join(" ", lines))));
+                expectations.Add(new TestCaseExpectation(match.Groups[2].Value, option_parser.ParseOptions(String.Join(" ", lines))));
             }
             return expectations.ToArray();
         }
