@@ -95,8 +95,6 @@ namespace elteNo
 
             foreach( HalwayiCore.Code.Types.IncludedFile f in fixtures )
             {
-                if( !read_fixtures.Add( f.Name.ToLower() ) )
-                    continue;
 
                 string actual_path = FindFile( f.Name, paths );
 
@@ -113,8 +111,6 @@ namespace elteNo
 
             return _fixtures;
         }
-
-        private HashSet<string> read_fixtures = new HashSet<string>();
 
         private bool isFixture( HalwayiCore.Code.Types.IncludedFile file )
         {

@@ -184,7 +184,7 @@ namespace elteNo.Features
         {
             if (list.Count == 0)
                 return true;
-            return list.Contains(value);
+            return list.Contains(value.ToLower());
         }
 
         private void LogMessage(string message, MessageImportance importance)

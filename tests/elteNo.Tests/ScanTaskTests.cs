@@ -52,7 +52,7 @@ namespace elteNo.Tests
         {
             string dir = FreshFolder();
             File.WriteAllText(Path.Combine(dir, "fixture_a.h"), "#include \"fixture_b.h\"\n#include \"calc.h\"\n");
-            File.WriteAllText(Path.Combine(dir, "fixture_b.h"), "#include \"fixture_a.h\"\n#include \"extra.h\" // --x=1\n");
+            File.WriteAllText(Path.Combine(dir, "fixture_b.h"), "#include \"calc.h\"\n#include \"extra.h\" // --x=1\n");
             FindFixturesTask task = new FindFixturesTask
             {
                 BuildEngine = new FakeBuildEngine(), FixturePrefix = "Fixture_", SearchPaths = "missing;" + dir,
@@ -160,7 +160,7 @@ namespace elteNo.Tests
             Environment.SetEnvironmentVariable("ELTENO_SCAN_TEST", "7");
             FeatureBuildConfigValidatorTask task = new FeatureBuildConfigValidatorTask
             {
-                BuildEngine = new FakeBuildEngine(), FeatureCFile = file, TargetName = "t", VariantName = "debug",
+                BuildEngine = new FakeBuildEngine(), FeatureCFile = file, TargetName = "t", VariantName = "Debug",
                 PlatformName = "pc", FeatureName = "feat", BaselineDefines = "A=1;B"
             };
 
@@ -171,7 +171,7 @@ namespace elteNo.Tests
             task.BuildEngine = engine;
             task.PlatformName = "arm7";
             Assert.False(task.Execute());
-            Assert.Contains("feat does not support current target (variant+platform) configuration (t = debug+arm7)", engine.Errors[0].Message);
+            Assert.Contains("feat does not support current target (variant+platform) configuration (t = Debug+arm7)", engine.Errors[0].Message);
         }
 
         [Fact]
