@@ -24,7 +24,7 @@ namespace elteNo.Stubs
                 if (GeneratedFiles == null) GeneratedFiles = new string [0];
                 List<string> relative_files = new List<string> ();
                 List<string> only_names = new List<string> ();
-                char[] trim_chars = new char [] { ' ', '\\' };
+                char[] trim_chars = new char [] { ' ', '\\', '/' };
                 foreach (string file in GeneratedFiles)
                 {
                     string split_file_name = file.Replace(BasePath, "").Trim (trim_chars);

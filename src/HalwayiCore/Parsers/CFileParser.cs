@@ -1,6 +1,7 @@
 /*
- * Reads C source text: its #include lines with the metadata in their comments, and its comments
- * as blocks of options or text. String and character literals are passed over.
+ * Reads C source text: its #include lines with the metadata in their comments, its comments as
+ * blocks of options or text, and its function-like macros as prototypes. String and character
+ * literals are passed over.
  */
 using System;
 using System.Collections.Generic;
@@ -14,6 +15,8 @@ namespace HalwayiCore.Parsers
     public class CFileParser : ICFileParser
     {
         private readonly IOptionParser option_parser;
+
+        private static readonly Regex macro_function = new Regex(@"^\s*#\s*define\s+([A-Za-z_]\w*)\(([^)]*)\)(.*)$");
 
         private static readonly Regex include_line = new Regex(@"^\s*#\s*include\s*(""([^""]+)""|<([^>]+)>)(.*)$");
 
@@ -115,6 +118,39 @@ namespace HalwayiCore.Parsers
                     blocks.Add(block);
             }
             return blocks;
+        }
+
+        // One prototype per function-like #define (no space between its name and "("), those named
+        // in ignore left out; with include_upper_case false, also those named in capitals (MAX(a, b)).
+        // Parameters are untyped and the return type void: CParserUtils completes them.
+        public List<FunctionPrototype> ParseMacroFunctionPrototypes(string code, string[] ignore, bool include_upper_case)
+        {
+            StringBuilder kept = new StringBuilder();
+            int from = 0;
+            foreach (comment c in find_comments(code))
+            {
+                kept.Append(code, from, c.start - from).Append(' ');
+                from = c.end;
+            }
+            kept.Append(code, from, code.Length - from);
+            string joined = kept.ToString().Replace("\\\r\n", " ").Replace("\\\n", " ");
+
+            List<FunctionPrototype> prototypes = new List<FunctionPrototype>();
+            foreach (string line in split_lines(joined))
+            {
+                Match match = macro_function.Match(line);
+                if (!match.Success)
+                    continue;
+                string name = match.Groups[1].Value;
+                if (Array.IndexOf(ignore ?? new string[0], name) >= 0 || (!include_upper_case && name == name.ToUpperInvariant()))
+                    continue;
+                List<string> parameters = new List<string>();
+                if (match.Groups[2].Value.Trim().Length > 0)
+                    foreach (string parameter in match.Groups[2].Value.Split(','))
+                        parameters.Add(parameter.Trim());
+                prototypes.Add(new FunctionPrototype(name, parameters, match.Groups[3].Value.Trim()));
+            }
+            return prototypes;
         }
 
         private ExecutableBlock to_block(comment c)
