@@ -522,6 +522,7 @@ namespace elteNo.Toolchains
           {
             var job = filesToCompile.Dequeue();
             job.Process = StartCompiler(job.Arguments, job.DestinationFolder);
+            job.StartTime = DateTime.Now;
             activeCompilerJobs.Add(job);
           }
 
@@ -741,7 +742,7 @@ namespace elteNo.Toolchains
           process.TerminatedNormally = true;
           jobs_done.Add(process);
         }
-        else if ((DateTime.Now - job_process.StartTime).TotalMilliseconds > ToolBinariesTimeoutPeriod)
+        else if ((DateTime.Now - process.StartTime).TotalMilliseconds > ToolBinariesTimeoutPeriod)
         {
           ForceToolToStop(job_process);
           process.ToolOutput = process.StdError.ToString();
@@ -896,6 +897,7 @@ namespace elteNo.Toolchains
       LogMessage("  " + psi.FileName + " " + psi.Arguments, MessageImportance.Low);
 
       // Run the toolchain until completion or timeout occurs.
+      DateTime start_time = DateTime.Now;
       terminated_normally = true;
       exitCode = 0;
 
@@ -920,7 +922,7 @@ namespace elteNo.Toolchains
           break;
         }
 
-        if ((DateTime.Now - toolProcess.StartTime).TotalMilliseconds > ToolBinariesTimeoutPeriod)
+        if ((DateTime.Now - start_time).TotalMilliseconds > ToolBinariesTimeoutPeriod)
         {
           ForceToolToStop(toolProcess);
           terminated_normally = false;
@@ -1028,6 +1030,8 @@ namespace elteNo.Toolchains
       public StringBuilder StdError { get; set; }
 
       public Process Process { get; set; }
+
+      public DateTime StartTime { get; set; }
 
       public int ExitCode
       {

@@ -16,5 +16,7 @@ namespace SystemWrapper.IO
         public string[] ReadAllLines(string path) { return File.ReadAllLines(path); }
 
         public void WriteAllText(string path, string contents) { File.WriteAllText(path, contents); }
+
+        public DateTime GetLastWriteTime(string path) { return File.GetLastWriteTime(path); }
     }
 }
