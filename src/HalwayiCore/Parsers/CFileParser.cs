@@ -75,7 +75,7 @@ namespace HalwayiCore.Parsers
         public List<string> GetMultilineCommentedBlocks(string code)
         {
             List<string> blocks = new List<string>();
-            foreach (comment c in find_comments(code))
+            foreach (Comment c in find_comments(code))
                 if (c.is_block)
                     blocks.Add(c.text);
             return blocks;
@@ -86,7 +86,7 @@ namespace HalwayiCore.Parsers
         {
             StringBuilder kept = new StringBuilder();
             int from = 0;
-            foreach (comment c in find_comments(text))
+            foreach (Comment c in find_comments(text))
                 if (!c.is_block)
                 {
                     kept.Append(text, from, c.start - from);
@@ -100,7 +100,7 @@ namespace HalwayiCore.Parsers
         public List<ExecutableBlock> ParseExecutableBlocks(string code)
         {
             List<ExecutableBlock> blocks = new List<ExecutableBlock>();
-            foreach (comment c in find_comments(code))
+            foreach (Comment c in find_comments(code))
                 blocks.Add(to_block(c));
             return blocks;
         }
@@ -109,7 +109,7 @@ namespace HalwayiCore.Parsers
         public List<ExecutableBlock> ParseMultilineExecutableBlocks(string code, string first_word)
         {
             List<ExecutableBlock> blocks = new List<ExecutableBlock>();
-            foreach (comment c in find_comments(code))
+            foreach (Comment c in find_comments(code))
             {
                 if (!c.is_block)
                     continue;
@@ -127,7 +127,7 @@ namespace HalwayiCore.Parsers
         {
             StringBuilder kept = new StringBuilder();
             int from = 0;
-            foreach (comment c in find_comments(code))
+            foreach (Comment c in find_comments(code))
             {
                 kept.Append(code, from, c.start - from).Append(' ');
                 from = c.end;
@@ -153,7 +153,7 @@ namespace HalwayiCore.Parsers
             return prototypes;
         }
 
-        private ExecutableBlock to_block(comment c)
+        private ExecutableBlock to_block(Comment c)
         {
             List<string> lines = new List<string>();
             foreach (string line in split_lines(c.text))
@@ -179,11 +179,11 @@ namespace HalwayiCore.Parsers
         // The text of a comment in the rest of an include line: after "//", or inside "/* */".
         private static string comment_text_of(string rest)
         {
-            List<comment> comments = find_comments(rest);
+            List<Comment> comments = find_comments(rest);
             return comments.Count == 0 ? string.Empty : comments[0].text.Trim();
         }
 
-        private class comment
+        private class Comment
         {
             public int start;   // index of the "//" or "/*"
             public int end;     // index just past the comment
@@ -191,9 +191,9 @@ namespace HalwayiCore.Parsers
             public string text; // without the comment marks
         }
 
-        private static List<comment> find_comments(string code)
+        private static List<Comment> find_comments(string code)
         {
-            List<comment> comments = new List<comment>();
+            List<Comment> comments = new List<Comment>();
             int i = 0;
             while (i < code.Length)
             {
@@ -206,7 +206,7 @@ namespace HalwayiCore.Parsers
                     int end = code.IndexOf('\n', i);
                     if (end < 0)
                         end = code.Length;
-                    comments.Add(new comment { start = i, end = end, is_block = false, text = code.Substring(i + 2, end - i - 2).TrimEnd('\r') });
+                    comments.Add(new Comment { start = i, end = end, is_block = false, text = code.Substring(i + 2, end - i - 2).TrimEnd('\r') });
                     i = end;
                 }
                 else if (c == '/' && next == '*')
@@ -214,7 +214,7 @@ namespace HalwayiCore.Parsers
                     int close = code.IndexOf("*/", i + 2, StringComparison.Ordinal);
                     int end = close < 0 ? code.Length : close + 2;
                     int text_end = close < 0 ? code.Length : close;
-                    comments.Add(new comment { start = i, end = end, is_block = true, text = code.Substring(i + 2, text_end - i - 2) });
+                    comments.Add(new Comment { start = i, end = end, is_block = true, text = code.Substring(i + 2, text_end - i - 2) });
                     i = end;
                 }
                 else
