@@ -370,7 +370,7 @@ namespace elteNo
 
             var bits = Path.GetDirectoryName(filename).Split(new[] { '/' });
             foreach (var bit in bits)
-                list.Add(Path.Combine(base_path, bit));
+                list.Add(base_path = Path.Combine(base_path, bit));
 
             return list;
         }
