@@ -8,8 +8,6 @@ namespace SystemWrapper.IO
 {
     public class DirectoryWrap
     {
-        public bool Exists(string path) { return Directory.Exists(path); }
-
         public string[] GetFiles(string path, string searchPattern, SearchOption searchOption) { return Directory.GetFiles(path, searchPattern, searchOption); }
     }
 }

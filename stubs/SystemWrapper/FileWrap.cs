@@ -13,8 +13,6 @@ namespace SystemWrapper.IO
 
         public string ReadAllText(string path) { return File.ReadAllText(path); }
 
-        public string[] ReadAllLines(string path) { return File.ReadAllLines(path); }
-
         public void WriteAllText(string path, string contents) { File.WriteAllText(path, contents); }
 
         public DateTime GetLastWriteTime(string path) { return File.GetLastWriteTime(path); }

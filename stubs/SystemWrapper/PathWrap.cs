@@ -8,8 +8,6 @@ namespace SystemWrapper.IO
 {
     public class PathWrap
     {
-        public string Combine(string path1, string path2) { return Path.Combine(path1, path2); }
-
         public string GetFullPath(string path) { return Path.GetFullPath(path); }
     }
 }
