@@ -20,14 +20,6 @@ namespace elteNo.Tests
 {
     public class CodegenTests
     {
-        // The tasks hand the tools lower-cased paths: the folders here are lower case.
-        private static string fresh_dir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "codegen_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         private static string write(string dir, string name, string text)
         {
             string path = Path.Combine(dir, name);
@@ -66,7 +58,7 @@ namespace elteNo.Tests
         [Fact]
         public void FindSourceLinksTask_follows_the_sources_of_the_included_headers()
         {
-            string dir = fresh_dir();
+            string dir = TestDir.Create();
             write(dir, "src/calc.c", "#include \"calc.h\"\n#include \"math_utils.h\"\n#include \"CException.h\"\n");
             write(dir, "src/math_utils.c", "#include \"math_utils.h\"\n#include \"calc.h\"\n#include <stdint.h>\n");
             write(dir, "src/CException.c", "#include \"CException.h\"\n");
@@ -86,7 +78,7 @@ namespace elteNo.Tests
         [Fact]
         public void SourceLinkFinder_takes_the_first_path_holding_a_source_and_hands_back_the_unresolved()
         {
-            string dir = fresh_dir();
+            string dir = TestDir.Create();
             string first = write(dir, "a/calc.c", "#include \"lib/util.h\"\n");
             write(dir, "b/calc.c", "#include \"missing.h\"\n");
             string util = write(dir, "b/lib/util.c", "#include \"calc.h\"\n#include <stdio.h>\n");
@@ -102,7 +94,7 @@ namespace elteNo.Tests
         [Fact]
         public void CreateMocksInParallelTask_writes_the_mock_once_and_again_when_its_metadata_changes()
         {
-            string dir = fresh_dir();
+            string dir = TestDir.Create();
             write(dir, "inc/uart.h", uart_h);
             string tool = Path.Combine(generators(), "mock_generator.rb");
             string header = Path.Combine(dir, "out", "mock_uart.h");
@@ -132,7 +124,7 @@ namespace elteNo.Tests
         [Fact]
         public void CreateMocksInParallelTask_counts_a_missing_header_and_a_tool_that_prints_fails_or_overruns()
         {
-            string dir = fresh_dir();
+            string dir = TestDir.Create();
             foreach (string name in new[] { "noisy.h", "failing.h", "slow.h" })
                 write(dir, "inc/" + name, "void f(void);\n");
             string tool = write(dir, "tool.rb", "case File.basename(ARGV[0])\nwhen 'noisy.h' then puts 'noise'\n" +
@@ -174,7 +166,7 @@ namespace elteNo.Tests
         [Fact]
         public void CreateStubsInParallelTask_writes_the_stub_and_its_copy_that_the_stub_management_includes()
         {
-            string dir = fresh_dir();
+            string dir = TestDir.Create();
             write(dir, "src/uart.c", "#include \"uart.h\"\nstatic int last;\nint uart_read(int port) { if (port) { return last; } return 0; }\nvoid uart_write(int c) { last = c; }\n");
             string output = Path.Combine(dir, "out");
             TaskItem item = new TaskItem("uart.c");
@@ -206,7 +198,7 @@ namespace elteNo.Tests
         [Fact]
         public void TestRunnerGeneratorTask_writes_a_runner_with_the_plugins_asked_for()
         {
-            string dir = fresh_dir();
+            string dir = TestDir.Create();
             string test = write(dir, "test_calc.c", "#include \"unity.h\"\nvoid setUp(void) { }\n\nvoid test_add(void)\n{\n}\n\n" +
                 "// --expect_exception=ERR_DIV\nvoid test_div(void) { }\nstatic void helper(void) { }\n");
             string runner = Path.Combine(dir, "test_calc_Runner.c");
@@ -229,7 +221,7 @@ namespace elteNo.Tests
         [Fact]
         public void TestRunnerGeneratorTask_logs_one_error_for_a_missing_test_or_a_failing_script()
         {
-            string dir = fresh_dir();
+            string dir = TestDir.Create();
             string test = write(dir, "test_calc.c", "void test_add(void) { }\n");
             write(dir, "scripts/generate_test_runner.rb", "warn 'cannot parse'\nexit 2\n");
             foreach (string[] run in new[] { new[] { Path.Combine(dir, "absent.c"), "does not exists" }, new[] { test, "cannot parse" } })

@@ -10,19 +10,11 @@ namespace elteNo.Tests
 {
     public class ConfigurationTests
     {
-        private static TaskItem item(string identity, params string[] metadata)
-        {
-            TaskItem item = new TaskItem(identity);
-            for (int i = 0; i < metadata.Length; i += 2)
-                item.SetMetadata(metadata[i], metadata[i + 1]);
-            return item;
-        }
-
         private static ITaskItem[] toolchains(string known_path)
         {
             return new ITaskItem[] {
-                item("gcc", "SupportedCPUFamilies", "x86", "KnownPaths", known_path, "DefaultCompilerArgs", "-O0", "DefaultTimeoutPeriod", "10"),
-                item("gccarm", "SupportedCPUFamilies", "stm32;arm", "KnownPaths", "/no/such/dir;" + known_path, "DefaultCompilerArgs", "-mthumb", "DefaultTimeoutPeriod", "30")
+                TestDir.Item("gcc", "SupportedCPUFamilies", "x86", "KnownPaths", known_path, "DefaultCompilerArgs", "-O0", "DefaultTimeoutPeriod", "10"),
+                TestDir.Item("gccarm", "SupportedCPUFamilies", "stm32;arm", "KnownPaths", "/no/such/dir;" + known_path, "DefaultCompilerArgs", "-mthumb", "DefaultTimeoutPeriod", "30")
             };
         }
 
@@ -35,9 +27,9 @@ namespace elteNo.Tests
         public void TargetParser_turns_targets_into_configured_items()
         {
             string dir = TestDir.Create();
-            ITaskItem[] platforms = { item("board", "TestCPU", "x86", "ReleaseCPU", "stm32f407", "Switch", "BOARD", "TestFolders", "tests/$(Platform)", "Defines", "F_CPU=8") };
-            ITaskItem[] variants = { item("Debug", "TestFolders", "more", "TestDefines", "TRACE") };
-            ITaskItem[] targets = { item("pc", "Variant", "Debug", "Platform", "board") };
+            ITaskItem[] platforms = { TestDir.Item("board", "TestCPU", "x86", "ReleaseCPU", "stm32f407", "Switch", "BOARD", "TestFolders", "tests/$(Platform)", "Defines", "F_CPU=8") };
+            ITaskItem[] variants = { TestDir.Item("Debug", "TestFolders", "more", "TestDefines", "TRACE") };
+            ITaskItem[] targets = { TestDir.Item("pc", "Variant", "Debug", "Platform", "board") };
 
             TaskItem target = parser(targets, platforms, variants, dir).ParseTargets().Single();
 
@@ -57,28 +49,28 @@ namespace elteNo.Tests
         public void TargetParser_reports_configuration_errors()
         {
             string dir = TestDir.Create();
-            ITaskItem[] variants = { item("Debug"), item("Release") };
-            ITaskItem[] platforms = { item("board", "CPU", "stm32f4"), item("pc", "CPU", "x86", "TestCPU", "x86"), item("avr", "CPU", "avr8") };
+            ITaskItem[] variants = { TestDir.Item("Debug"), TestDir.Item("Release") };
+            ITaskItem[] platforms = { TestDir.Item("board", "CPU", "stm32f4"), TestDir.Item("pc", "CPU", "x86", "TestCPU", "x86"), TestDir.Item("avr", "CPU", "avr8") };
             Func<ITaskItem, string> error_of = target =>
                 Assert.Throws<TaskErrorException>(() => parser(new[] { target }, platforms, variants, dir).ParseTargets()).Message;
 
-            Assert.Contains("no platform defined", error_of(item("t", "Variant", "Debug")));
-            Assert.Contains("could not locate variant 'Fast'", error_of(item("t", "Variant", "Fast", "Platform", "board")));
-            Assert.Contains("cannot define CPU and ReleaseCPU or CPU and TestCPU", error_of(item("t", "Variant", "Debug", "Platform", "pc")));
-            Assert.Contains("Could not automatically determine TestToolchain for 'avr8'", error_of(item("t", "Variant", "Debug", "Platform", "avr")));
+            Assert.Contains("no platform defined", error_of(TestDir.Item("t", "Variant", "Debug")));
+            Assert.Contains("could not locate variant 'Fast'", error_of(TestDir.Item("t", "Variant", "Fast", "Platform", "board")));
+            Assert.Contains("cannot define CPU and ReleaseCPU or CPU and TestCPU", error_of(TestDir.Item("t", "Variant", "Debug", "Platform", "pc")));
+            Assert.Contains("Could not automatically determine TestToolchain for 'avr8'", error_of(TestDir.Item("t", "Variant", "Debug", "Platform", "avr")));
         }
 
         [Fact]
         public void ClubVariantPlatformTask_is_refused_and_the_clubber_pairs_variants_with_platforms()
         {
             FakeBuildEngine engine = new FakeBuildEngine();
-            ClubVariantPlatformTask task = new ClubVariantPlatformTask { BuildEngine = engine, Variants = new ITaskItem[] { item("Debug") } };
+            ClubVariantPlatformTask task = new ClubVariantPlatformTask { BuildEngine = engine, Variants = new ITaskItem[] { TestDir.Item("Debug") } };
             Assert.False(task.Execute());
             Assert.Contains("licence", engine.Errors.Single().Message);
 
             string dir = TestDir.Create();
-            ITaskItem[] platforms = { item("board", "CPU", "stm32f4"), item("pc", "CPU", "x86", "SimulatorTimeoutPeriod", "5") };
-            ITaskItem[] variants = { item("Debug", "Platforms", "board; pc", "SourceFolders", "src/$(Platform)") };
+            ITaskItem[] platforms = { TestDir.Item("board", "CPU", "stm32f4"), TestDir.Item("pc", "CPU", "x86", "SimulatorTimeoutPeriod", "5") };
+            ITaskItem[] variants = { TestDir.Item("Debug", "Platforms", "board; pc", "SourceFolders", "src/$(Platform)") };
             var clubbed = new VariantPlatformClubber(variants, platforms, toolchains(dir), "$(Platform)", "20", "40", null).DoClubbing();
 
             Assert.Equal(new[] { "Debug+board", "Debug+pc" }, clubbed.Select(i => i.ItemSpec));
@@ -87,20 +79,20 @@ namespace elteNo.Tests
             Assert.Equal("5", clubbed[1].GetMetadata("SimulatorTimeoutPeriod"));
             Assert.Equal("__DEBUG__;", clubbed[1].GetMetadata("Switch"));
 
-            ITaskItem[] lone = { item("Release", "CPU", "x86", "ToolChain", "gcc") };
+            ITaskItem[] lone = { TestDir.Item("Release", "CPU", "x86", "ToolChain", "gcc") };
             TaskItem unknown = new VariantPlatformClubber(lone, null, toolchains(dir), "$(Platform)", "20", "40", null).DoClubbing().Single();
             Assert.Equal("Release+_unknown_", unknown.ItemSpec);
             Assert.Equal(dir, unknown.GetMetadata("TestToolChainPath"));
 
-            ITaskItem[] undefined = { item("Debug", "Platforms", "mars") };
+            ITaskItem[] undefined = { TestDir.Item("Debug", "Platforms", "mars") };
             Assert.Throws<TaskErrorException>(() => new VariantPlatformClubber(undefined, platforms, toolchains(dir), "$(Platform)", "20", "40", null).DoClubbing());
         }
 
         [Fact]
         public void FilterVariantPlatformTask_keeps_the_chosen_pairs()
         {
-            ITaskItem[] platforms = { item("board"), item("pc") };
-            ITaskItem[] variants = { item("Debug+board", "Variant", "Debug", "Platform", "board"), item("Debug+pc", "Variant", "Debug", "Platform", "pc"), item("Release+pc", "Variant", "Release", "Platform", "pc") };
+            ITaskItem[] platforms = { TestDir.Item("board"), TestDir.Item("pc") };
+            ITaskItem[] variants = { TestDir.Item("Debug+board", "Variant", "Debug", "Platform", "board"), TestDir.Item("Debug+pc", "Variant", "Debug", "Platform", "pc"), TestDir.Item("Release+pc", "Variant", "Release", "Platform", "pc") };
             Func<string, string, FakeBuildEngine> run = (variant, platform) =>
             {
                 FakeBuildEngine engine = new FakeBuildEngine();
@@ -120,7 +112,7 @@ namespace elteNo.Tests
         [Fact]
         public void FilterTargetsTask_picks_the_chosen_target_or_all()
         {
-            ITaskItem[] targets = { item("pc"), item("board") };
+            ITaskItem[] targets = { TestDir.Item("pc"), TestDir.Item("board") };
             FilterTargetsTask task = new FilterTargetsTask { BuildEngine = new FakeBuildEngine(), Targets = targets, UserTargetChoice = "BOARD" };
             Assert.True(task.Execute());
             Assert.Equal(new[] { "board" }, task.FilteredTargets.Select(i => i.ItemSpec));

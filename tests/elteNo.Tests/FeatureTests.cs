@@ -17,7 +17,7 @@ namespace elteNo.Tests
         // (naming convention, requires ap back), code/net/eth with a ready feature file, code/plain (no script).
         internal static string MakeFeatures()
         {
-            string root = Path.Combine(Path.GetTempPath(), "elteNo-features-" + Guid.NewGuid().ToString("N"), "code");
+            string root = Path.Combine(TestDir.Create(), "code");
             Write(root, "net/wifi/ap/feature.c",
                 "/*\n * Access point.\n * .properties\n *   <WifiAp>1</WifiAp>\n * .feature\n *   <CustomNativeFiles Include=\"$(ThisFileDir)/ap.c\" />\n" +
                 " * .paths\n *   <FeatureSourceFolders Include=\"$(ThisFileDir)\" />\n *   <FeatureSourceFoldersPrivate Include=\"$(ThisFileDir)/priv\" />\n" +

@@ -17,24 +17,16 @@ namespace elteNo.Tests
 {
     public class ProjectQueryTests
     {
-        private static ITaskItem Item(string name, params string[] metadata)
-        {
-            TaskItem item = new TaskItem(name);
-            for (int i = 0; i < metadata.Length; i += 2)
-                item.SetMetadata(metadata[i], metadata[i + 1]);
-            return item;
-        }
-
         private static ProjectQueryTask MakeTask(string project_root)
         {
             return new ProjectQueryTask
             {
                 BuildEngine = new FakeBuildEngine(), ProjectName = "demo", ProjectRoot = project_root, SelectedTarget = "pc",
-                Variants = new[] { Item("debug"), Item("release") }, Platforms = new[] { Item("x86"), Item("arm") },
+                Variants = new[] { TestDir.Item("debug"), TestDir.Item("release") }, Platforms = new[] { TestDir.Item("x86"), TestDir.Item("arm") },
                 Targets = new[]
                 {
-                    Item("pc", "Variant", "debug", "Platform", "x86", "FeatureFolders", "code", "TestFolders", "tests;tests/net", "ReleaseCPU", "m4", "CPU", "m0"),
-                    Item("board", "Variant", "release", "Platform", "arm")
+                    TestDir.Item("pc", "Variant", "debug", "Platform", "x86", "FeatureFolders", "code", "TestFolders", "tests;tests/net", "ReleaseCPU", "m4", "CPU", "m0"),
+                    TestDir.Item("board", "Variant", "release", "Platform", "arm")
                 },
                 FeatureSourceName = "feature.c", FeatureNamingPattern = "*_feature.c", FeatureFileExtension = "feature", TestFilePrefix = "test_"
             };

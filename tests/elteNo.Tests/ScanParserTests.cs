@@ -102,7 +102,7 @@ namespace elteNo.Tests
         [Fact]
         public void FileGlobber_without_recursion_keeps_only_files_directly_in_root()
         {
-            string root = ScanTaskTests.FreshFolder();
+            string root = TestDir.Create();
             string[] files = { Path.Combine(root, "a.c"), Path.Combine(root, "sub", "b.c"), root + "x/c.c", Path.Combine(root, "a.h") };
 
             Assert.Equal(new[] { files[0] }, new FileGlobber().ResolveFiles(files, "?.c", root, false));

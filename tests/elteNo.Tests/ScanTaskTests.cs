@@ -21,13 +21,6 @@ namespace elteNo.Tests
             "#include \"calc.h\" /* --defines=A=1,B */\n" +
             "#include \"drv/mock_spi.h\" // --paths=inc,lib\n";
 
-        internal static string FreshFolder()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "elteNo-scan-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         private static ITaskItem[] Included(FakeBuildEngine engine)
         {
             FindIncludedFilesTask task = new FindIncludedFilesTask { BuildEngine = engine, FileContents = MainC };
@@ -50,7 +43,7 @@ namespace elteNo.Tests
         [Fact]
         public void FindFixtures_adds_the_includes_of_fixtures_recursively_once_each()
         {
-            string dir = FreshFolder();
+            string dir = TestDir.Create();
             File.WriteAllText(Path.Combine(dir, "fixture_a.h"), "#include \"fixture_b.h\"\n#include \"calc.h\"\n");
             File.WriteAllText(Path.Combine(dir, "fixture_b.h"), "#include \"calc.h\"\n#include \"extra.h\" // --x=1\n");
             FindFixturesTask task = new FindFixturesTask
@@ -72,7 +65,7 @@ namespace elteNo.Tests
             Assert.True(from_items.Execute());
             Assert.Equal("A=1;B;", from_items.Values);
 
-            string file = Path.Combine(FreshFolder(), "main.c");
+            string file = Path.Combine(TestDir.Create(), "main.c");
             File.WriteAllText(file, MainC);
             MetadataValueParserTask from_file = new MetadataValueParserTask { BuildEngine = engine, Key = "paths", FromFile = file };
             Assert.True(from_file.Execute());
@@ -125,7 +118,7 @@ namespace elteNo.Tests
         [Fact]
         public void CreateExpectations_writes_a_line_per_test_case_and_fails_on_an_unwritable_file()
         {
-            string file = Path.Combine(FreshFolder(), "calc.exp");
+            string file = Path.Combine(TestDir.Create(), "calc.exp");
             string source = "void test_adds(void)\n{\n}\n/* Divides.\n * --expect_fail --timeout=5\n */\nvoid test_divides(void) { }\n";
             CreateExpectationsTask task = new CreateExpectationsTask { BuildEngine = new FakeBuildEngine(), SourceCode = source, TestCasePrefix = "test_", ExpectationsFile = file };
 
@@ -155,7 +148,7 @@ namespace elteNo.Tests
         [Fact]
         public void FeatureBuildConfigValidator_checks_the_target_and_merges_defines()
         {
-            string file = Path.Combine(FreshFolder(), "feature.c");
+            string file = Path.Combine(TestDir.Create(), "feature.c");
             File.WriteAllText(file, "/*\n * feature --variants=Debug --platforms=pc\n * --defines=A=2,NEW --import_defines=ELTENO_SCAN_TEST\n */\n// --builds_for=test+arm\n");
             Environment.SetEnvironmentVariable("ELTENO_SCAN_TEST", "7");
             FeatureBuildConfigValidatorTask task = new FeatureBuildConfigValidatorTask
@@ -177,7 +170,7 @@ namespace elteNo.Tests
         [Fact]
         public void FilterFilesList_keeps_files_under_the_folders_matching_the_glob_once()
         {
-            string root = FreshFolder();
+            string root = TestDir.Create();
             string a = Path.Combine(root, "src", "a.c");
             string c = Path.Combine(root, "src", "sub", "c.c");
             ITaskItem[] files = { new TaskItem(a), new TaskItem(Path.Combine(root, "src", "b.h")), new TaskItem(c), new TaskItem(Path.Combine(root, "other", "d.c")) };

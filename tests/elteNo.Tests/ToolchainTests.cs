@@ -25,7 +25,7 @@ namespace elteNo.Tests
 
         static string project()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "elteNo-tc-" + Guid.NewGuid().ToString("N"));
+            string dir = TestDir.Create();
             foreach (string sub in new[] { "src", "inc", "obj", "bin", "tools" })
                 Directory.CreateDirectory(Path.Combine(dir, sub));
             File.WriteAllText(Path.Combine(dir, "inc", "calc.h"), "int add(int a, int b);\n");
