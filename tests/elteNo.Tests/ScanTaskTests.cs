@@ -19,6 +19,7 @@ namespace elteNo.Tests
             "#include \"mock_uart.h\" // --ignore=uart_init\n" +
             "#include <string.h>\n" +
             "#include \"calc.h\" /* --defines=A=1,B */\n" +
+            "/*\n#include \"mock_disabled.h\" // --defines=Z\n*/\n" +
             "#include \"drv/mock_spi.h\" // --paths=inc,lib\n";
 
         private static ITaskItem[] Included(FakeBuildEngine engine)

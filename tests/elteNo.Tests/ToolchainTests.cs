@@ -48,7 +48,7 @@ namespace elteNo.Tests
 
         static string[] arm_tools(string prefix)
         {
-            return new[] { "gcc", "objcopy", "size" }.SelectMany(t => new[] { prefix + "-" + t + ".exe", "arm-none-eabi-" + t }).ToArray();
+            return new[] { "gcc", "objcopy", "size", "ar" }.SelectMany(t => new[] { prefix + "-" + t + ".exe", "arm-none-eabi-" + t }).ToArray();
         }
 
         static T setup<T>(T task, string dir, string root, bool executable = true) where T : BuildTaskBase
@@ -78,11 +78,21 @@ namespace elteNo.Tests
                 Assert.True(File.Exists(Path.Combine(dir, file)), file);
         }
 
+        // The objects in an archive, as ar t lists them.
+        static string[] archived(string archive)
+        {
+            var ar = Process.Start(new ProcessStartInfo("ar", "t \"" + archive + "\"") { RedirectStandardOutput = true });
+            string listing = ar.StandardOutput.ReadToEnd();
+            ar.WaitForExit();
+            return listing.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        }
+
         [Fact]
-        public void GCCBuild_compiles_links_and_the_program_runs()
+        public void GCCBuild_compiles_links_and_the_program_runs_then_archives()
         {
             string dir = project();
-            var task = setup(new GCCBuild { CompilerArgs = "-c" }, dir, tools(dir, "gcc.exe", "gcc"));
+            string root = tools(dir, "gcc.exe", "gcc", "ar.exe", "ar");
+            var task = setup(new GCCBuild(), dir, root);
 
             Assert.True(task.Execute());
             assert_files(dir, "obj/main.o", "obj/main.d", "obj/calc.o", "obj/calc.c.compiler.log", "bin/app.exe");
@@ -90,12 +100,15 @@ namespace elteNo.Tests
             var program = Process.Start(Path.Combine(dir, "bin/app.exe"));
             program.WaitForExit();
             Assert.Equal(0, program.ExitCode);
+
+            Assert.True(setup(new GCCBuild(), dir, root, executable: false).Execute());
+            Assert.Equal(new[] { "main.o", "calc.o" }, archived(Path.Combine(dir, "bin/app.a")));
         }
 
         [Theory]
         [InlineData("arm-none-eabi")]
         [InlineData("arm-atollic-eabi")]
-        public void GCCArmBuild_and_GCCArmAtollicBuild_make_elf_hex_and_print_the_size(string prefix)
+        public void GCCArmBuild_and_GCCArmAtollicBuild_make_elf_hex_print_the_size_and_archive(string prefix)
         {
             string dir = project();
             string root = tools(dir, arm_tools(prefix));
@@ -106,6 +119,10 @@ namespace elteNo.Tests
             assert_files(dir, "obj/main.o", "obj/main.d", "obj/main.c.compiler.log", "bin/app.elf", "bin/app.map");
             Assert.StartsWith(":", File.ReadAllText(Path.Combine(dir, "bin/app.hex")));
             Assert.Contains(engine(task).Messages, m => m.Contains("text") && m.Contains("bss"));
+
+            var archive = prefix == "arm-none-eabi" ? new GCCArmBuild() : (BuildTaskBase)new GCCArmAtollicBuild();
+            Assert.True(setup(archive, dir, root, executable: false).Execute());
+            Assert.Equal(new[] { "main.o", "calc.o" }, archived(Path.Combine(dir, "bin/app.a")));
         }
 
         [Fact]
@@ -172,7 +189,7 @@ namespace elteNo.Tests
                 string ext = kind == "gcc" ? ".o" : ".p1";
                 Func<BuildTaskBase> run = () =>
                 {
-                    BuildTaskBase task = kind == "gcc" ? new GCCBuild { CompilerArgs = "-c" } : new xC8Build();
+                    BuildTaskBase task = kind == "gcc" ? new GCCBuild() : new xC8Build();
                     Assert.True(setup(task, dir, root).Execute());
                     return task;
                 };
@@ -201,7 +218,7 @@ namespace elteNo.Tests
                 string dir = project();
                 string main = Path.Combine(dir, "src", "main.c");
                 File.WriteAllText(main, "#include \"calc.h\"\n#error no clock set\nint main(void) { return add(1 2); }\n");
-                BuildTaskBase task = kind == "gcc" ? setup(new GCCBuild { CompilerArgs = "-c" }, dir, tools(dir, "gcc.exe", "gcc"))
+                BuildTaskBase task = kind == "gcc" ? setup(new GCCBuild(), dir, tools(dir, "gcc.exe", "gcc"))
                                    : kind == "arm" ? setup(new GCCArmBuild(), dir, tools(dir, arm_tools("arm-none-eabi")))
                                    : setup(new xC8Build(), dir, microchip);
                 Assert.False(task.Execute());
@@ -215,7 +232,7 @@ namespace elteNo.Tests
             // A linker failure with no file and line still gives an error with the tool's output.
             string link_dir = project();
             File.WriteAllText(Path.Combine(link_dir, "src", "calc.c"), "int calls;\n");
-            var link = setup(new GCCBuild { CompilerArgs = "-c" }, link_dir, tools(link_dir, "gcc.exe", "gcc"));
+            var link = setup(new GCCBuild(), link_dir, tools(link_dir, "gcc.exe", "gcc"));
             Assert.False(link.Execute());
             Assert.Contains(engine(link).Errors, e => e.Message.Contains("undefined reference"));
 

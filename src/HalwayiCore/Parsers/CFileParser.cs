@@ -26,12 +26,19 @@ namespace HalwayiCore.Parsers
         }
 
         // One IncludedFile per #include "x" or #include <x> line; its metadata is the text of a
-        // comment on the same line.
+        // comment on the same line. A line that starts inside a /* */ comment is no include.
         public IncludedFile[] GetIncludedFileListWithMetadata(string code)
         {
             List<IncludedFile> files = new List<IncludedFile>();
+            code = code.Replace("\r\n", "\n");
+            List<Comment> blocks = find_comments(code).FindAll(c => c.is_block);
+            int line_start = 0;
             foreach (string line in split_lines(code))
             {
+                int start = line_start;
+                line_start += line.Length + 1;
+                if (blocks.Exists(c => c.start < start && start < c.end))
+                    continue;
                 Match match = include_line.Match(line);
                 if (!match.Success)
                     continue;

@@ -34,7 +34,7 @@ namespace HalwayiCore.TestFixtures
                         new XAttribute("GhostTimeoutPeriod", t.GhostTimeoutPeriod),
                         new XAttribute("SimulatorTimeoutPeriod", t.SimulatorTimeoutPeriod)))));
 
-            _file.WriteAllText(file_name, new XDocument(new XDeclaration("1.0", "utf-8", null), project).ToString());
+            _file.WriteAllText(file_name, project.ToString());
         }
 
         private static XElement list(string name, string entry, string[] values)

@@ -14,6 +14,8 @@ namespace elteNo.Toolchains.Ghost
         {
             _CompilerPath = "arm-atollic-eabi-gcc.exe";
             _LinkerPath = "arm-atollic-eabi-gcc.exe";
+            _ArchiverPath = "arm-atollic-eabi-ar.exe";
+            _LibraryFileExtension = ".a";
             _Bin2hexPath = "arm-atollic-eabi-objcopy.exe";
             _SizeUtilPath = "arm-atollic-eabi-size.exe";
             _AssemblyFileExtension = ".s";

@@ -14,6 +14,8 @@ namespace elteNo.Toolchains.Ghost
         {
             _CompilerPath = "arm-none-eabi-gcc.exe";
             _LinkerPath = "arm-none-eabi-gcc.exe";
+            _ArchiverPath = "arm-none-eabi-ar.exe";
+            _LibraryFileExtension = ".a";
             _Bin2hexPath = "arm-none-eabi-objcopy.exe";
             _SizeUtilPath = "arm-none-eabi-size.exe";
             _AssemblyFileExtension = ".s";

@@ -14,6 +14,8 @@ namespace elteNo.Toolchains.Ghost
         {
             _CompilerPath = "gcc.exe";
             _LinkerPath = _CompilerPath;
+            _ArchiverPath = "ar.exe";
+            _LibraryFileExtension = ".a";
             _LinkerOutputFileExtension = ".exe";
             _ObjectFileExtension = ".o";
             _DependencyFileExtension = ".d";
@@ -22,7 +24,7 @@ namespace elteNo.Toolchains.Ghost
         }
         protected override String CreateCompilerArgs(String includePaths, String directives, String sourceFile, String depFile, String objFile)
         { 
-            String args = "-x c \"" + sourceFile + "\" ";
+            String args = "-x c -c \"" + sourceFile + "\" ";
             args += " -o \"" + objFile + "\" ";
             args += "-MMD -MF\"" + depFile + "\" ";
             if (DebugBuild) args += "-D__DEBUG ";
