@@ -201,7 +201,7 @@ namespace elteNo
             lines.Add(String.Format("\t\t\t<FeatureBasePath>{0}</FeatureBasePath>", source_folder));
             lines.Add(String.Format("\t\t\t<FeatureSource>{0}</FeatureSource>", source_file_name));
 
-            var scripts_feature_props = find_scripts(new string[] { "FeatureProperties", "properties", ".properties" }, scripts);
+            var scripts_feature_props = find_scripts(new string[] { "featureproperties", "properties", ".properties" }, scripts);
             foreach (var script in scripts_feature_props)
             {
                 if (script == null)

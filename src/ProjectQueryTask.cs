@@ -73,7 +73,7 @@ namespace elteNo
 
                 SelectedTarget = SelectedTarget == null ? String.Empty : SelectedTarget.ToLower();
 
-                if (String.IsNullOrEmpty(SelectedTarget) && Targets.Length == 1)
+                if (String.IsNullOrEmpty(SelectedTarget) && Targets != null && Targets.Length == 1)
                     SelectedTarget = Targets[0].GetMetadata("Identity");
 
                 service_field(Field);
@@ -285,7 +285,7 @@ namespace elteNo
 
                 foreach (string s in test_files)
                 {
-                    if (s[length] != sample[length])
+                    if (length >= s.Length || s[length] != sample[length])
                     {
                         allSame = false;
                         break;
@@ -304,7 +304,7 @@ namespace elteNo
             if (length < 0)
                 return test_files;
 
-            subString = subString.Substring(0, length + 1).Trim(test_namespace_seperator);
+            subString = subString.Substring(0, length + 1).TrimEnd(test_namespace_seperator);
 
             System.Collections.Generic.List<string> newTestFiles = new System.Collections.Generic.List<string>();
 
@@ -383,7 +383,7 @@ namespace elteNo
 
         private Utils.TargetInformation get_target(string name, ITaskItem[] targets_item)
         {
-            return parse_targets(targets_item).Find(m => m.Name == name);
+            return parse_targets(targets_item).Find(m => String.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion
@@ -398,7 +398,7 @@ namespace elteNo
         private ITaskItem get_target_item(string name, ITaskItem[] targets_item)
         {
             foreach (ITaskItem target in targets_item)
-                if (target.GetMetadata("Identity") == name)
+                if (String.Equals(target.GetMetadata("Identity"), name, StringComparison.OrdinalIgnoreCase))
                     return target;
 
             return null;
@@ -599,7 +599,11 @@ namespace elteNo
             if (String.IsNullOrEmpty(this.SelectedTarget) && this.Targets.Length > 1)
                 this.abort_with_error("for which target?");
 
-            this.write_output(find_target_item(SelectedTarget).GetMetadata("ReleaseCPU"));
+            ITaskItem target = find_target_item(SelectedTarget);
+
+            if (target == null) abort_with_error(SelectedTarget + " - target not found.");
+
+            this.write_output(target.GetMetadata("ReleaseCPU"));
         }
 
         private void print_test_cpu()
@@ -608,6 +612,8 @@ namespace elteNo
                 this.abort_with_error("for which target?");
 
             ITaskItem target = find_target_item(SelectedTarget);
+
+            if (target == null) abort_with_error(SelectedTarget + " - target not found.");
 
             string testCPU = target.GetMetadata("TestCPU");
 

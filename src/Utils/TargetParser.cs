@@ -190,11 +190,11 @@ namespace elteNo.Utils
             string target_name, string variant_name, string platform_name,
             out ITaskItem variant, out ITaskItem platform)
         {
-            if (target_name.IndexOfAny(new[] { ' ', ';' }) > 0)
+            if (target_name.IndexOfAny(new[] { ' ', ';' }) >= 0)
                 this.error(target_name + ": name cannot contain following characters: [';', ' '].");
-            if (variant_name.IndexOfAny(new[] { ' ', ';' }) > 0)
+            if (variant_name.IndexOfAny(new[] { ' ', ';' }) >= 0)
                 this.error(variant_name + ": name cannot contain following characters: [';', ' '].");
-            if (platform_name.IndexOfAny(new[] { ' ', ';' }) > 0)
+            if (platform_name.IndexOfAny(new[] { ' ', ';' }) >= 0)
                 this.error(platform_name + ": name cannot contain following characters: [';', ' '].");
             platform = find_platform(Platforms, platform_name);
             variant = find_variant(Variants, variant_name);

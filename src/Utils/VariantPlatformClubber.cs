@@ -77,11 +77,11 @@ namespace elteNo.Utils
                 if( Platforms != null )
                 {
                     foreach( ITaskItem p in Platforms )
-                        if( p.GetMetadata( "Identity" ).IndexOfAny( new char[] {' ', ';'} ) > 0 )
+                        if( p.GetMetadata( "Identity" ).IndexOfAny( new char[] {' ', ';'} ) >= 0 )
                             throw new Exception( "Platform '" + p.GetMetadata( "Identity") + "': Platform name cannot contain following characters: [';', ' '].") ;
                 }
 
-                if( variant_name.IndexOfAny( new char[] {' ', ';'} ) > 0 )
+                if( variant_name.IndexOfAny( new char[] {' ', ';'} ) >= 0 )
                     throw new Exception( "Variant '" + variant_name + "': Variant name cannot contain following characters: [';', ' '].") ;
 
                 // A variant that lists platforms while none are defined throws. When platforms do
@@ -127,7 +127,7 @@ namespace elteNo.Utils
             // TestDefines.
             TaskItem variant_item = new TaskItem( variant_name + "+" + platform_name, variant_config.CloneCustomMetadata() ) ;
 
-            ITaskItem platform_config = find_platform( platform_name ) ;
+            ITaskItem platform_config = find_platform( platform_name, variant_config ) ;
             if( platform_config == null )
             {
                 LogError( "Platform '" + platform_name + "' is undefined." ) ;
@@ -602,14 +602,14 @@ namespace elteNo.Utils
 
 		/// <summary>
 		/// With no platforms defined, a "_unknown_" platform is built from the CPU and toolchain
-		/// metadata of Variants[0]. Otherwise the platform is matched by name, ignoring case.
+		/// metadata of variant_config. Otherwise the platform is matched by name, ignoring case.
 		/// </summary>
-		private ITaskItem find_platform( string platform_name )
+		private ITaskItem find_platform( string platform_name, ITaskItem variant_config )
         {
             if( Platforms == null || Platforms.Length == 0 )
             {
                 TaskItem pl = new TaskItem( "_unknown_" ) ;     
-                ITaskItem vr = Variants[0] ;
+                ITaskItem vr = variant_config ;
 
                 if( !string.IsNullOrEmpty( vr.GetMetadata( "Platforms") ) )
                     throw new Exception("") ;

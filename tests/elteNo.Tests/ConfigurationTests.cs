@@ -89,6 +89,18 @@ namespace elteNo.Tests
         }
 
         [Fact]
+        public void VariantPlatformClubber_without_platforms_builds_each_variant_with_its_own_cpu()
+        {
+            string dir = TestDir.Create();
+            ITaskItem[] variants = { TestDir.Item("Debug", "CPU", "x86"), TestDir.Item("Arm", "CPU", "stm32f4", "ToolChainPath", "/opt/arm") };
+            var clubbed = new VariantPlatformClubber(variants, null, toolchains(dir), "$(Platform)", "20", "40", null).DoClubbing();
+
+            Assert.Equal(new[] { "x86", "stm32f4" }, clubbed.Select(i => i.GetMetadata("ReleaseCPU")));
+            Assert.Equal(new[] { "gcc", "gccarm" }, clubbed.Select(i => i.GetMetadata("ReleaseToolChain")));
+            Assert.Equal(new[] { dir, "/opt/arm" }, clubbed.Select(i => i.GetMetadata("ReleaseToolChainPath")));
+        }
+
+        [Fact]
         public void FilterVariantPlatformTask_keeps_the_chosen_pairs()
         {
             ITaskItem[] platforms = { TestDir.Item("board"), TestDir.Item("pc") };

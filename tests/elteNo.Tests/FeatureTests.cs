@@ -76,6 +76,16 @@ namespace elteNo.Tests
         }
 
         [Fact]
+        public void FeatureTask_takes_a_section_named_as_the_properties_target()
+        {
+            string root = MakeFeatures();
+            Write(root, "big/feature.c", "/*\n.FeatureProperties\n<Big>1</Big>\n*/\n");
+            FeatureTask task = Task(root, "big", new FakeBuildEngine());
+            Assert.True(task.Execute());
+            Assert.Contains("\t\t\t<Big>1</Big>", File.ReadAllLines(task.FeatureFile));
+        }
+
+        [Fact]
         public void FeatureTask_takes_a_ready_feature_file_else_errs()
         {
             string root = MakeFeatures();

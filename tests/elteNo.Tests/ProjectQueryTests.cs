@@ -97,6 +97,15 @@ namespace elteNo.Tests
         }
 
         [Fact]
+        public void ProjectQueryTask_finds_a_target_named_in_capitals()
+        {
+            ProjectQueryTask task = MakeTask(Path.GetTempPath());
+            task.Targets[0].ItemSpec = "PC";   // SelectedTarget "pc": Execute lowers it
+            Assert.Equal("PC (debug+x86)", Query(task, "context"));
+            Assert.Equal("m4", Query(task, "target.cpu.release"));
+        }
+
+        [Fact]
         public void ProjectQueryTask_errs_on_an_unknown_field_or_target()
         {
             ProjectQueryTask task = MakeTask(Path.GetTempPath());
