@@ -28,7 +28,10 @@ namespace elteNo
         public override bool Execute()
         {
             if( string.IsNullOrEmpty( FixturePrefix ) || string.IsNullOrWhiteSpace( FixturePrefix ) )
+            {
                 LogError( string.Empty, 1, 1, "No Fixture prefix provided." );
+                return false;
+            }
 
             List<HalwayiCore.Code.Types.IncludedFile> fixtures = FindFixtures();
 
@@ -77,6 +80,7 @@ namespace elteNo
         {
             string[] search_paths = SearchPaths.Split( new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries );
             HalwayiCore.Code.Types.IncludedFile[] files = MetadataTransformer.IncludedFilesFromItems( IncludedFiles );
+            read_fixtures = new HashSet<string>();
 
             return FindFixturesRecursively( files, search_paths );
         }
@@ -95,6 +99,9 @@ namespace elteNo
 
             foreach( HalwayiCore.Code.Types.IncludedFile f in fixtures )
             {
+                // a fixture is read once, so fixtures that include each other end the recursion
+                if( !read_fixtures.Add( f.Name.ToLower() ) )
+                    continue;
 
                 string actual_path = FindFile( f.Name, paths );
 
@@ -111,6 +118,8 @@ namespace elteNo
 
             return _fixtures;
         }
+
+        private HashSet<string> read_fixtures;
 
         private bool isFixture( HalwayiCore.Code.Types.IncludedFile file )
         {

@@ -37,8 +37,8 @@ namespace elteNo
                 return false;
             }
 
-            string namespaceString = TestFile.Replace(foundRoot, "");
-            namespaceString = namespaceString.Replace(Path.GetFileName(TestFile), "");
+            string namespaceString = TestFile.Substring(foundRoot.Length);
+            namespaceString = namespaceString.Substring(0, namespaceString.Length - Path.GetFileName(TestFile).Length);
 
             RelativeNamespace = namespaceString.Trim('\\', '/');
 

@@ -25,7 +25,7 @@ namespace elteNo.AutoMock
 		{
 			JobPrefix = MockPrefix;
 			DoableFiles = MockableFiles;
-			return base.ExecuteToolInParallel();
+			return base.Execute();
 		}
 
 		protected override string PreprocessMetadata(string metadata, ITaskItem artifact, string file_to_process, string finalOutputPath)

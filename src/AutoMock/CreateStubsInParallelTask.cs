@@ -24,7 +24,7 @@ namespace elteNo.AutoMock
 		{
 			JobPrefix = StubPrefix;
 			DoableFiles = StubableFiles;
-			return base.ExecuteToolInParallel();
+			return base.Execute();
 		}
 
 
@@ -47,7 +47,7 @@ namespace elteNo.AutoMock
 			if (File.Exists(job.OutputFile))
 			{
 				string output_dir = Path.GetDirectoryName(job.OutputFile);
-				string file_name = Path.GetFileName(job.OutputFile).Replace(StubPrefix, "");
+				string file_name = Path.GetFileName(job.OutputFile).Substring(StubPrefix.Length);
 				string restored_file_path = Path.Combine(output_dir, file_name);
 				File.Copy(job.OutputFile, restored_file_path, true);
 			}

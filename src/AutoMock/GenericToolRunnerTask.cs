@@ -18,6 +18,8 @@ namespace elteNo.AutoMock
 		public bool TerminatedNormally { get; set; }
 		public int ExitCode { get { return Process.ExitCode; } }
 		public string Output { get; set; }
+		public System.Threading.Tasks.Task<string> OutputRead { get; set; }
+		public string OptionsFile { get; set; }
 	}
 
 	public class GenericToolRunnerTask : Task
@@ -101,6 +103,7 @@ namespace elteNo.AutoMock
 						string message = "<exit code: " + job_completed_normally.ExitCode + "> while generating " + ToolArtifactLabel + ": " + job_completed_normally.Output;
 						LogError(file_name, line_number, column_number, message);
 						this.ErrorCount++;
+						File.Delete(job_completed_normally.OptionsFile); // forget the new metadata, so that the next build runs the tool again
 					}
 				}
 
@@ -130,7 +133,9 @@ namespace elteNo.AutoMock
 			job_being_generated.SourceFile = fileToProcess;
 			job_being_generated.OutputFile = outputFile;
 			job_being_generated.Process = this.CreateToolProcess(fileToProcess.ToLower(), metadata);
+			job_being_generated.OptionsFile = Path.Combine(this.OutputPath, artifact.GetMetadata("Identity") + ".metadata");
 			job_being_generated.Process.Start();
+			job_being_generated.OutputRead = read_tool_output(job_being_generated.Process);
 			return job_being_generated;
 		}
 
@@ -143,7 +148,7 @@ namespace elteNo.AutoMock
 
 				if (job_process.HasExited)
 				{
-					job_being_generated.Output = read_tool_output(job_process);
+					job_being_generated.Output = job_being_generated.OutputRead.Result;
 					job_being_generated.TerminatedNormally = true;
 					jobs_completed.Add(job_being_generated);
 					continue;
@@ -158,7 +163,7 @@ namespace elteNo.AutoMock
 					}
 					catch (Exception) { }
 
-					job_being_generated.Output = read_tool_output(job_process);
+					job_being_generated.Output = job_being_generated.OutputRead.Result;
 					job_being_generated.TerminatedNormally = false;
 					jobs_completed.Add(job_being_generated);
 					continue;
@@ -173,12 +178,15 @@ namespace elteNo.AutoMock
 			{
 				JobCompleted(job);
 				artifacts_being_generated.Remove(job);
+				job.Process.Dispose();
 			}
 		}
 
-		static string read_tool_output(Process job_process)
+		// both streams are read while the tool runs, so a tool that writes more than a pipe holds does not block
+		static async System.Threading.Tasks.Task<string> read_tool_output(Process job_process)
 		{
-			string result = job_process.StandardOutput.ReadToEnd() + " " + job_process.StandardError.ReadToEnd();
+			System.Threading.Tasks.Task<string> error = job_process.StandardError.ReadToEndAsync();
+			string result = await job_process.StandardOutput.ReadToEndAsync().ConfigureAwait(false) + " " + await error.ConfigureAwait(false);
 			return result.Trim();
 		}
 
@@ -232,7 +240,7 @@ namespace elteNo.AutoMock
 
 		protected virtual bool IsFileUptoDate(ITaskItem job_file)
 		{
-			//if the metadata changed or the job_file file is newer than its generated artifact, regenerate artifacts
+			//if the metadata changed or the job_file file or the tool is newer than its generated artifact, regenerate artifacts
 			string file = job_file.GetMetadata("Identity");
 			string file_to_process = find_file(file, Paths, this.OutputPath);
 			if (string.IsNullOrEmpty(file_to_process))
@@ -263,7 +271,7 @@ namespace elteNo.AutoMock
 			DateTime new_file_timestamp = File.GetLastWriteTime(file_to_process);
 			DateTime old_file_timestamp = File.GetLastWriteTime(output_file);
 
-			if (new_file_timestamp < old_file_timestamp && this.ToolTimeStamp < new_file_timestamp && this.ToolTimeStamp < old_file_timestamp)
+			if (new_file_timestamp < old_file_timestamp && this.ToolTimeStamp < old_file_timestamp)
 				return true;
 
 			return false;

@@ -78,6 +78,11 @@ namespace elteNo.Stubs
 
             lines.Add("}");
 
+            lines.Add(Environment.NewLine + "void Stubs_Setup (void)");
+            lines.Add("{");
+            lines.Add("\tStubs_Reset();");
+            lines.Add("}");
+
             File.WriteAllLines(source_file_name, lines.ToArray());
         }
 

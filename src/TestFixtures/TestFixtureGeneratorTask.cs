@@ -68,7 +68,7 @@ namespace elteNo.TestFixtures
         private List<TargetInfo> PopulateTargetInfo(ITaskItem[] targets)
         {
             List<TargetInfo> targetInfo = new List<TargetInfo>();
-            foreach (ITaskItem target in targets)
+            foreach (ITaskItem target in targets ?? new ITaskItem[0])
             {
                 TargetInfo tinfo = new TargetInfo();
                 tinfo.Name = target.GetMetadata("Identity");

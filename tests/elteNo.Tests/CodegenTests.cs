@@ -92,7 +92,7 @@ namespace elteNo.Tests
         }
 
         [Fact]
-        public void CreateMocksInParallelTask_writes_the_mock_once_and_again_when_its_metadata_changes()
+        public void CreateMocksInParallelTask_writes_the_mock_once_and_again_when_its_metadata_or_tool_changes()
         {
             string dir = TestDir.Create();
             write(dir, "inc/uart.h", uart_h);
@@ -115,6 +115,13 @@ namespace elteNo.Tests
             Assert.Contains(engine.Messages, m => m.StartsWith("Mock is up-to-date"));
             Assert.Equal(written, File.GetLastWriteTimeUtc(header));
 
+            // the tool is newer than the header and its mock
+            File.SetLastWriteTime(Path.Combine(dir, "inc", "uart.h"), new DateTime(2000, 1, 1));
+            File.SetLastWriteTime(header, new DateTime(2000, 1, 2));
+            engine = new FakeBuildEngine();
+            Assert.True(mocks_task(engine, dir, tool, 20000, mockable("uart.h", "--mock_path=somewhere")).Execute());
+            Assert.DoesNotContain(engine.Messages, m => m.StartsWith("Mock is up-to-date"));
+
             engine = new FakeBuildEngine();
             Assert.True(mocks_task(engine, dir, tool, 20000, mockable("uart.h", "--ignore=uart_read --mock_path=")).Execute());
             Assert.DoesNotContain(engine.Messages, m => m.StartsWith("Mock is up-to-date"));
@@ -125,10 +132,10 @@ namespace elteNo.Tests
         public void CreateMocksInParallelTask_counts_a_missing_header_and_a_tool_that_prints_fails_or_overruns()
         {
             string dir = TestDir.Create();
-            foreach (string name in new[] { "noisy.h", "failing.h", "slow.h" })
+            foreach (string name in new[] { "noisy.h", "failing.h", "slow.h", "loud.h" })
                 write(dir, "inc/" + name, "void f(void);\n");
             string tool = write(dir, "tool.rb", "case File.basename(ARGV[0])\nwhen 'noisy.h' then puts 'noise'\n" +
-                "when 'failing.h' then warn 'broken'; exit 3\nelse sleep 30\nend\n");
+                "when 'failing.h' then warn 'broken'; exit 3\nwhen 'loud.h' then $stderr.write('x' * 100000); exit 4\nelse sleep 30\nend\n");
 
             FakeBuildEngine engine = new FakeBuildEngine();
             CreateMocksInParallelTask missing = mocks_task(engine, dir, tool, 20000, mockable("absent.h", "--mock_path="));
@@ -138,12 +145,13 @@ namespace elteNo.Tests
 
             engine = new FakeBuildEngine();
             CreateMocksInParallelTask task = mocks_task(engine, dir, tool, 1500,
-                mockable("noisy.h", "--mock_path="), mockable("failing.h", "--mock_path="), mockable("slow.h", "--mock_path="));
+                mockable("noisy.h", "--mock_path="), mockable("failing.h", "--mock_path="), mockable("slow.h", "--mock_path="), mockable("loud.h", "--mock_path="));
             Assert.False(task.Execute());
-            Assert.Equal(3, task.ErrorCount);
+            Assert.Equal(4, task.ErrorCount);
             Assert.Contains(engine.Errors, e => e.Message.Contains("noise"));
             Assert.Contains(engine.Errors, e => e.Message.Contains("<exit code: 3>") && e.Message.Contains("broken"));
             Assert.Contains(engine.Errors, e => e.File.EndsWith("slow.h"));
+            Assert.Contains(engine.Errors, e => e.Message.StartsWith("<exit code: 4>")); // more than a pipe holds: no hang
         }
 
         [Fact]
@@ -186,6 +194,15 @@ namespace elteNo.Tests
             string header = File.ReadAllText(Path.Combine(output, "stub_uart.h"));
             Assert.Contains("#include \"types.h\"", header);
             Assert.Contains("extern int uart_write_CallCount;", header);
+
+            // the tool newer than the source only: up to date; newer than the stub too: made again
+            File.SetLastWriteTime(Path.Combine(dir, "src", "uart.c"), new DateTime(2000, 1, 1));
+            Assert.True(task.Execute());
+            Assert.Contains(engine.Messages, m => m.StartsWith("Stub is up-to-date"));
+            File.SetLastWriteTime(Path.Combine(output, "stub_uart.c"), new DateTime(2000, 1, 2));
+            engine.Messages.Clear();
+            Assert.True(task.Execute());
+            Assert.DoesNotContain(engine.Messages, m => m.StartsWith("Stub is up-to-date"));
 
             StubManagementGeneratorTask management = new StubManagementGeneratorTask { BuildEngine = engine,
                 GeneratedFiles = new[] { Path.Combine(output, "stub_uart.c") }, BasePath = output, OutputFile = Path.Combine(output, "stubs.c") };

@@ -23,6 +23,7 @@ namespace elteNo.Tests
             Assert.Contains("#include <stub_management.h>", source);
             Assert.Contains("#include <drivers/stub_uart.h>", source);
             Assert.Contains("\tstub_uart_Reset();", source);
+            Assert.Contains("void Stubs_Setup (void)", source);
         }
 
         [Fact]

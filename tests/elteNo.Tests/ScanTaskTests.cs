@@ -46,7 +46,7 @@ namespace elteNo.Tests
         {
             string dir = TestDir.Create();
             File.WriteAllText(Path.Combine(dir, "fixture_a.h"), "#include \"fixture_b.h\"\n#include \"calc.h\"\n");
-            File.WriteAllText(Path.Combine(dir, "fixture_b.h"), "#include \"calc.h\"\n#include \"extra.h\" // --x=1\n");
+            File.WriteAllText(Path.Combine(dir, "fixture_b.h"), "#include \"fixture_a.h\"\n#include \"extra.h\" // --x=1\n");
             FindFixturesTask task = new FindFixturesTask
             {
                 BuildEngine = new FakeBuildEngine(), FixturePrefix = "Fixture_", SearchPaths = "missing;" + dir,
