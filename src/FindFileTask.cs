@@ -33,7 +33,7 @@ namespace elteNo
                 System.Collections.Generic.List<string> searchList = new System.Collections.Generic.List<string>();
                 searchList.Add(baseDir);
 
-                if (DeepSearchEnabled)
+                if (DeepSearchEnabled && Directory.Exists(baseDir))
                     searchList.AddRange(Directory.GetDirectories(baseDir));
 
                 foreach (string path in searchList)

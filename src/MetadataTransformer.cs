@@ -104,7 +104,7 @@ namespace elteNo
 
         public static bool ContainsSwitchOrKey(IncludedFile file, string key_or_switch)
         {
-            var options = GetOptionsFromRawString(file.RawLine);
+            var options = GetOptionsFromRawString(file.Metadata);
             return ContainsSwitchOrKey(options, key_or_switch);
         }
 

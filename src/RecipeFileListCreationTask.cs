@@ -24,7 +24,7 @@ namespace elteNo
             content.Add("<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">");
 
             foreach (string Recipe in Recipes)
-                content.Add("<Import Project=\"" + Recipe + "\" />");
+                content.Add("<Import Project=\"" + System.Security.SecurityElement.Escape(Recipe) + "\" />");
 
             content.Add("</Project>");
             System.IO.File.WriteAllLines(File, content.ToArray());

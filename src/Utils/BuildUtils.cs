@@ -49,6 +49,12 @@ namespace elteNo.Utils
                     // Relative entries are resolved against the process's current directory.
                     string uniqueInclude = Path.GetFullPath(local_path);
 
+                    // Yes, this is a file path, and not a directory path!
+                    // since we're goold programmers, we remove the filename, and leave
+                    // up to the path.
+                    if(File.Exists(uniqueInclude))
+                        uniqueInclude = Path.GetDirectoryName(uniqueInclude);
+
                     // If we got a relative path reference, we may use it optionally to
                     // create relative references in the generated files.
                     if (!String.IsNullOrWhiteSpace(relative_path)) 
@@ -59,17 +65,11 @@ namespace elteNo.Utils
                         // With base C:\proj\build, the result is "src/inc".
                         Uri include_fullpath = new Uri(uniqueInclude);
                         Uri relativepath_fullpath = new Uri(relative_path);
-                        uniqueInclude = relativepath_fullpath.MakeRelativeUri(include_fullpath)
-                                                             .ToString()
+                        uniqueInclude = Uri.UnescapeDataString(relativepath_fullpath.MakeRelativeUri(include_fullpath)
+                                                             .ToString())
                                                              .Replace('\\', '/');
                      }
 
-
-                    // Yes, this is a file path, and not a directory path!
-                    // since we're goold programmers, we remove the filename, and leave
-                    // up to the path.
-                    if(File.Exists(uniqueInclude))
-                        uniqueInclude = Path.GetDirectoryName(uniqueInclude);
 
                     // This runs after any file has been reduced to its folder, so two files in one
                     // folder give one entry. The comparison is case-sensitive.

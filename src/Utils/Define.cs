@@ -65,14 +65,13 @@ namespace elteNo.Utils
 
         public override int GetHashCode() 
         {
-            return base.GetHashCode();
+            return Key == null ? 0 : Key.GetHashCode();
         }
 
         public static Define Parse(string raw) 
         {
-            // Splits on every '=', but only the first two tokens are kept, so "A=B=C" becomes key
-            // "A" with value "B".
-            string[] tokens = raw.Split(new char[] {'='});
+            // Splits on the first '=' only, so "A=B=C" becomes key "A" with value "B=C".
+            string[] tokens = raw.Split(new char[] {'='}, 2);
             if(tokens.Length < 1)
                 return null;
             

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Build.Framework;
@@ -153,6 +154,23 @@ namespace elteNo.Tests
             DefineTransformers.TransformDefinesTask task = new DefineTransformers.TransformDefinesTask { BuildEngine = new FakeBuildEngine(), Directives = "A=1;\r\nB;C=x=y", Symbol = '=', Replacement = ' ' };
             Assert.True(task.Execute());
             Assert.Equal("A 1;B;C x y;", task.ProcessedOutput);
+        }
+
+        [Fact]
+        public void FormatPathsToList_gives_a_files_folder_relative_to_the_base()
+        {
+            string root = TestDir.Create();
+            Directory.CreateDirectory(Path.Combine(root, "inc dir"));
+            File.WriteAllText(Path.Combine(root, "inc dir", "calc.h"), "");
+            string paths = Path.Combine(root, "inc dir", "calc.h") + ";" + Path.Combine(root, "inc dir");
+            Assert.Equal(new[] { "inc dir" }, BuildUtils.FormatPathsToList(new[] { paths }, root + "/"));
+        }
+
+        [Fact]
+        public void Define_hashes_by_key_and_keeps_a_value_holding_equals()
+        {
+            Assert.Single(new HashSet<Define> { Define.Parse("A=1"), Define.Parse("A=2") });
+            Assert.Equal("C=x=y", Define.Parse("C=x=y").ToString());
         }
     }
 }

@@ -4,6 +4,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using HalwayiCore.Code.Types;
+using HalwayiCore.Parsers;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 using elteNo.Features;
@@ -39,6 +42,16 @@ namespace elteNo.Tests
             Assert.Equal("--ignore=uart_init", files[0].GetMetadata("RawMetadata"));
             Assert.Equal("", files[1].GetMetadata("RawMetadata"));
             Assert.Equal("--defines=A=1,B", files[2].GetMetadata("RawMetadata"));
+        }
+
+        [Fact]
+        public void ContainsSwitchOrKey_of_an_included_file_reads_its_comment()
+        {
+            IncludedFile[] files = new CFileParser(new OptionParser()).GetIncludedFileListWithMetadata("#include \"uart.h\" /* --ignore_source*/\n#include \"calc.h\" //--ignore\n");
+            MethodInfo contains = typeof(FindIncludedFilesTask).Assembly.GetType("elteNo.MetadataTransformer").GetMethod("ContainsSwitchOrKey", new[] { typeof(IncludedFile), typeof(string) });
+
+            Assert.True((bool)contains.Invoke(null, new object[] { files[0], "ignore_source" }));
+            Assert.True((bool)contains.Invoke(null, new object[] { files[1], "IGNORE" }));
         }
 
         [Fact]
