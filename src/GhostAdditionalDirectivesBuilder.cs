@@ -67,7 +67,7 @@ namespace elteNo
                 string value = split.Length > 1 ? split[1].Trim() : string.Empty;
 
                 for (int i = 2; i < split.Length; i++)
-                    value += " " + split[i];
+                    value += "=" + split[i];
 
                 if (string.IsNullOrEmpty(key) || string.IsNullOrWhiteSpace(value))
                     throw new System.FormatException("Directive contains missing key/value: \"" + output + "\"");

@@ -49,12 +49,6 @@ namespace elteNo.Utils
                     // Relative entries are resolved against the process's current directory.
                     string uniqueInclude = Path.GetFullPath(local_path);
 
-                    // Yes, this is a file path, and not a directory path!
-                    // since we're goold programmers, we remove the filename, and leave
-                    // up to the path.
-                    if(File.Exists(uniqueInclude))
-                        uniqueInclude = Path.GetDirectoryName(uniqueInclude);
-
                     // If we got a relative path reference, we may use it optionally to
                     // create relative references in the generated files.
                     if (!String.IsNullOrWhiteSpace(relative_path)) 
@@ -70,6 +64,12 @@ namespace elteNo.Utils
                                                              .Replace('\\', '/');
                      }
 
+
+                    // Yes, this is a file path, and not a directory path!
+                    // since we're goold programmers, we remove the filename, and leave
+                    // up to the path.
+                    if(File.Exists(Path.GetFullPath(local_path)))
+                        uniqueInclude = Path.GetDirectoryName(uniqueInclude);
 
                     // This runs after any file has been reduced to its folder, so two files in one
                     // folder give one entry. The comparison is case-sensitive.

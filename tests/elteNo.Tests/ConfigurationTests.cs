@@ -152,8 +152,8 @@ namespace elteNo.Tests
         {
             GhostAdditionalDirectivesBuilder task = new GhostAdditionalDirectivesBuilder { BuildEngine = new FakeBuildEngine(), Directives = "A = 1;\n B;C=x=y" };
             Assert.True(task.Execute());
-            Assert.Equal("A=1;B;C=x y;", task.ProcessedOutput);
-            Assert.Equal(" \"/DA=1\" \"/DB\" \"/DC=x y\"", task.FormedAdditionalDirectives);
+            Assert.Equal("A=1;B;C=x=y;", task.ProcessedOutput);
+            Assert.Equal(" \"/DA=1\" \"/DB\" \"/DC=x=y\"", task.FormedAdditionalDirectives);
 
             FakeBuildEngine engine = new FakeBuildEngine();
             Assert.False(new GhostAdditionalDirectivesBuilder { BuildEngine = engine, Directives = "A= " }.Execute());
