@@ -85,12 +85,12 @@ namespace elteNo
             tool_meta = null;
             foreach(ITaskItem Tool in Tools)
             {
-                // Newlines are removed so the list can span several lines in the XML. Empty
-                // entries are dropped because every string starts with "", so an empty entry would
-                // match any CPU.
+                // Newlines are removed and entries trimmed so the list can span several indented
+                // lines in the XML. Empty entries are dropped because every string starts with "",
+                // so an empty entry would match any CPU.
                 string[] tool_supported_cpus = Tool.GetMetadata("SupportedCPUFamilies")
                                                    .Replace(Environment.NewLine, "")
-                                                   .Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries);
+                                                   .Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 // Items are tried in list order, and then entries in metadata order. Where
                 // prefixes overlap, such as "stm32" before "stm32f4", the earlier one wins.
                 foreach(string supported_cpu in tool_supported_cpus)

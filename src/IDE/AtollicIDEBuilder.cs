@@ -38,8 +38,8 @@ namespace elteNo.IDE
             string directives_xml = create_directives_xml(directives, _directives_padding);
             string include_paths_xml = create_include_paths_xml(include_paths, _include_paths_padding);
             
-            compiler_args = Regex.Replace(compiler_args, @"(-specs=)(.*)(.specs)", "", RegexOptions.Compiled).Trim();
-            linker_args = Regex.Replace(linker_args, @"(-specs=)(.*)(.specs)", "", RegexOptions.Compiled).Trim();
+            compiler_args = Regex.Replace(compiler_args, @"(--?specs=)(.*?)(.specs)", "", RegexOptions.Compiled).Trim();
+            linker_args = Regex.Replace(linker_args, @"(--?specs=)(.*?)(.specs)", "", RegexOptions.Compiled).Trim();
 
             string project_c_config_contents = read_file("elteNo.IDE.Resources.Atollic.c_project.xml");
             project_c_config_contents = project_c_config_contents.Replace("$PROJECT_NAME$", project_name);
@@ -188,9 +188,9 @@ eclipse.preferences.version=1
             StringBuilder sb = new StringBuilder();
             foreach (string directive in entries)
                 if (directive.Contains(" "))
-                    sb.Append(padding + "<listOptionValue builtIn=\"false\" value=\"&quot;" + directive + "&quot;\"/>" + Environment.NewLine);
+                    sb.Append(padding + "<listOptionValue builtIn=\"false\" value=\"&quot;" + System.Security.SecurityElement.Escape(directive) + "&quot;\"/>" + Environment.NewLine);
                 else
-                    sb.Append(padding + "<listOptionValue builtIn=\"false\" value=\"" + directive + "\"/>" + Environment.NewLine);
+                    sb.Append(padding + "<listOptionValue builtIn=\"false\" value=\"" + System.Security.SecurityElement.Escape(directive) + "\"/>" + Environment.NewLine);
             return sb.ToString();
         }
         #endregion

@@ -230,11 +230,11 @@ namespace elteNo.Toolchains
       log_linker_output(objectFiles, linker_args, dump_filename, linkerOutput, exitCode, terminated_normally);
 
 
-      if (exitCode > 0)
+      if (exitCode != 0 && terminated_normally)
         return true;
       else if (terminated_normally == false)
       {
-        if (is_linker_output_outdated(outputFile, objectFiles))
+        if (is_linker_output_outdated(outputFile, objectFiles, objectFilesFolder))
         {
           LogError(outputFile,                  // file name
                    1,                            // line
@@ -267,15 +267,15 @@ namespace elteNo.Toolchains
         if (_TaskCancelled)
           return false;
 
-        LogToolOutput(linkerOutput, _LinkerPath, exitCode, terminated_normally);
+        LogToolOutput(linkerOutput, _Bin2hexPath, exitCode, terminated_normally);
 
-        if (exitCode > 0)
+        if (exitCode != 0 && terminated_normally)
           return true;
         else if (terminated_normally == false)
         {
-          if (is_linker_output_outdated(outputFile, objectFiles))
+          if (is_linker_output_outdated(hexFile, objectFiles, objectFilesFolder))
           {
-            LogError(outputFile,                  // file name
+            LogError(hexFile,                     // file name
                      1,                            // line
                      1,                            // column
                      "Tool failed to produce new output in stipulated timerframe.");
@@ -313,11 +313,11 @@ namespace elteNo.Toolchains
       LogToolOutput(tool_output, _LinkerPath, exit_code, terminated_normally);
     }
 
-    private bool is_linker_output_outdated(string output_file, List<string> object_files)
+    private bool is_linker_output_outdated(string output_file, List<string> object_files, string object_files_folder)
     {
       DateTime outputFileDate = File.GetLastWriteTime(output_file);
       foreach (var object_file in object_files)
-        if (outputFileDate < File.GetLastWriteTime(object_file))
+        if (outputFileDate < File.GetLastWriteTime(Path.Combine(object_files_folder, object_file)))
           return true;
       return false;
     }
@@ -347,13 +347,13 @@ namespace elteNo.Toolchains
         if (_TaskCancelled)
           return false;
 
-        LogToolOutput(output, _LinkerPath, exitCode, terminated_normally);
+        LogToolOutput(output, _ArchiverPath, exitCode, terminated_normally);
 
-        if (exitCode > 0)
+        if (exitCode != 0 && terminated_normally)
           return true;
         else if (terminated_normally == false)
         {
-          if (is_linker_output_outdated(archiveFile, objectFiles))
+          if (is_linker_output_outdated(archiveFile, objectFiles, objectFilesFolder))
           {
             LogError(archiveFile,                  // file name
                      1,                            // line
@@ -472,10 +472,6 @@ namespace elteNo.Toolchains
       var include_paths_backup_file = Path.Combine(destinationFolder, ToolChainID + ".paths");
       var include_paths_changed = have_include_paths_changed(include_paths, include_paths_backup_file);
 
-      File.WriteAllLines(directives_backup_file, preprocessor_directives);
-      File.WriteAllLines(compiler_args_backup_file, extraCompilerArgs);
-      File.WriteAllLines(include_paths_backup_file, include_paths);
-
       bool compile_env_changed = compiler_args_changed || directives_changed || include_paths_changed;
 
       var filesToCompile = FindOutdatedFilesAndCreateCompilerJobs(
@@ -522,6 +518,7 @@ namespace elteNo.Toolchains
           {
             var job = filesToCompile.Dequeue();
             job.Process = StartCompiler(job.Arguments, job.DestinationFolder);
+            read_tool_output(job.Process, job.StdError, false);
             job.StartTime = DateTime.Now;
             activeCompilerJobs.Add(job);
           }
@@ -547,6 +544,14 @@ namespace elteNo.Toolchains
         return true;
       }
 
+      // The settings are kept once every file compiled with them, so that a build cancelled,
+      // stopped or failed midway compiles again with the new settings.
+      if (compilerErrors == 0)
+      {
+        File.WriteAllLines(directives_backup_file, preprocessor_directives);
+        File.WriteAllLines(compiler_args_backup_file, extraCompilerArgs);
+        File.WriteAllLines(include_paths_backup_file, include_paths);
+      }
       return compilerErrors > 0;
     }
 
@@ -690,6 +695,7 @@ namespace elteNo.Toolchains
            error_count++;
         if (job.Error == true)
           LogError(job.SourceFile, 1, 1, "Tool produced no new output in stipulated time frame");
+        job.Process.Dispose();
       }
       return error_count;
     }
@@ -733,11 +739,9 @@ namespace elteNo.Toolchains
       foreach (var process in parallel_compiler_processes)
       {
         Process job_process = process.Process;
-        if (job_process.StandardError.Peek() > -1)
-          process.StdError.Append(job_process.StandardError.ReadToEnd());
-
         if (job_process.HasExited)
         {
+          job_process.WaitForExit(); // until its output is all read
           process.ToolOutput = process.StdError.ToString();
           process.TerminatedNormally = true;
           jobs_done.Add(process);
@@ -745,7 +749,8 @@ namespace elteNo.Toolchains
         else if ((DateTime.Now - process.StartTime).TotalMilliseconds > ToolBinariesTimeoutPeriod)
         {
           ForceToolToStop(job_process);
-          process.ToolOutput = process.StdError.ToString();
+          lock (process.StdError)
+            process.ToolOutput = process.StdError.ToString();
           process.TerminatedNormally = false;
           DateTime outputFileDate = File.GetLastWriteTime(process.OutputFile);
           DateTime inputFileDate = File.GetLastWriteTime(process.SourceFile);
@@ -888,7 +893,7 @@ namespace elteNo.Toolchains
     {
       ProcessStartInfo psi = SetupToolProcess(toolName, ToolChainRoot, workingDirectory);
       psi.Arguments = args.Trim();
-      Process toolProcess = new Process();
+      using Process toolProcess = new Process();
       toolProcess.StartInfo = psi;
 
       // Log the toolchain startup
@@ -902,6 +907,7 @@ namespace elteNo.Toolchains
       exitCode = 0;
 
       var tool_output = new StringBuilder();
+      read_tool_output(toolProcess, tool_output, read_stdout);
 
       while (true)
       {
@@ -911,14 +917,9 @@ namespace elteNo.Toolchains
           return string.Empty;          
         }
 
-        else if (read_stdout == true && toolProcess.StandardOutput.Peek() > -1)
-          tool_output.Append(toolProcess.StandardOutput.ReadToEnd());
-
-        else if (toolProcess.StandardError.Peek() > -1)
-          tool_output.Append(toolProcess.StandardError.ReadToEnd());
-
         if (toolProcess.HasExited)
         {
+          toolProcess.WaitForExit(); // until its output is all read
           break;
         }
 
@@ -932,14 +933,20 @@ namespace elteNo.Toolchains
         Thread.Sleep(10);
       }
 
-      if (read_stdout == true && toolProcess.StandardOutput.Peek() > -1)
-        tool_output.Append(toolProcess.StandardOutput.ReadToEnd());
-
-      else if (toolProcess.StandardError.Peek() > -1)
-        tool_output.Append(toolProcess.StandardError.ReadToEnd());
-
       exitCode = toolProcess.ExitCode;
-      return tool_output.ToString();
+      lock (tool_output)
+        return tool_output.ToString();
+    }
+
+    // Reads the tool's standard error, and its standard output where read_stdout (else it is
+    // dropped), into output line by line as the tool writes them, so that no pipe fills up and
+    // stops the tool. Lock output to read it while the tool may still write.
+    private static void read_tool_output(Process tool_process, StringBuilder output, bool read_stdout)
+    {
+      tool_process.OutputDataReceived += (sender, e) => { if (read_stdout && e.Data != null) lock (output) output.AppendLine(e.Data); };
+      tool_process.ErrorDataReceived += (sender, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+      tool_process.BeginOutputReadLine();
+      tool_process.BeginErrorReadLine();
     }
 
     private static void ForceToolToStop(Process toolProcess)

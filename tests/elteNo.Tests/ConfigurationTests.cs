@@ -132,6 +132,9 @@ namespace elteNo.Tests
 
             task.CPU = "pic18f";
             Assert.Throws<Exception>(() => task.Execute());
+
+            // Entries on indented lines, as a toolchain XML file writes them.
+            Assert.Equal("arm", ToolchainDiscoveryTask.FindToolchain(new[] { TestDir.Item("arm", "SupportedCPUFamilies", "\n    avr;\n    stm32\n  ") }, "STM32F407"));
         }
 
         [Fact]

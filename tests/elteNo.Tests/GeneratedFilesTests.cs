@@ -56,6 +56,11 @@ namespace elteNo.Tests
             Assert.Equal(new[] { "DEBUG", "F_CPU=8", Path.Combine(root, "inc") }, list);
             Assert.True(File.Exists(Path.Combine(output, ".settings", "language.settings.xml")));
             Assert.Contains("MCU=STM32F407VG", File.ReadAllText(Path.Combine(output, ".settings", "com.atollic.truestudio.debug.hardware_device.prefs")));
+
+            // Each specs option is dropped alone, not what stands between two of them.
+            task.CompilerArgs = "-specs=nano.specs -O2 --specs=nosys.specs";
+            Assert.True(task.Execute());
+            Assert.Contains("-O2", XDocument.Load(Path.Combine(output, ".cproject")).Descendants("option").Select(o => (string)o.Attribute("value")));
         }
 
         [Fact]

@@ -240,5 +240,47 @@ namespace elteNo.Tests
             Assert.False(missing.Execute());
             Assert.Contains("Could not find toolchain binaries", engine(missing).Errors.Single().Message);
         }
+
+        // gcc.exe and ar.exe write 100 KB to stdout and to stderr first, and sleep 5 s while
+        // dir/hang exists: the build neither hangs nor outlives its timeout.
+        [Fact]
+        public void Tools_writing_much_do_not_hang_and_tools_that_hang_time_out()
+        {
+            string dir = project(), root = Path.Combine(dir, "tools");
+            string noise = "head -c 100000 /dev/zero | tr '\\0' x | fold; head -c 100000 /dev/zero | tr '\\0' y | fold >&2\n[ -e '" + dir + "/hang' ] && sleep 5\n";
+            File.WriteAllText(Path.Combine(root, "gcc.exe"), "#!/bin/sh\n" + noise + "exec gcc \"$@\"\n");
+            File.WriteAllText(Path.Combine(root, "ar.exe"), "#!/bin/sh\n" + noise + "exec ar \"$@\"\n");
+            foreach (string tool in Directory.GetFiles(root))
+                File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Func<BuildTaskBase, bool> run = task =>
+            {
+                var execute = System.Threading.Tasks.Task.Run(task.Execute);
+                Assert.True(execute.Wait(20000), "hangs");
+                return execute.Result;
+            };
+
+            Assert.True(run(setup(new GCCBuild(), dir, root)));
+            Assert.Contains(new string('y', 80), File.ReadAllText(Path.Combine(dir, "bin/app.linker.log")));
+            Assert.True(run(setup(new GCCBuild(), dir, root, executable: false)));
+
+            // New directives, then the compiler times out: the next build compiles all again.
+            File.WriteAllText(Path.Combine(dir, "hang"), "");
+            var compile = setup(new GCCBuild(), dir, root);
+            (compile.PreprocessorDirectives, compile.ToolBinariesTimeoutPeriod) = ("BASE=4", 500);
+            Assert.False(run(compile));
+            File.Delete(Path.Combine(dir, "hang"));
+            var again = setup(new GCCBuild(), dir, root);
+            again.PreprocessorDirectives = "BASE=4";
+            Assert.True(run(again));
+            Assert.Contains(engine(again).Messages, m => m.Contains("All files are outdated"));
+
+            // A linker that times out without its output is an error.
+            File.WriteAllText(Path.Combine(dir, "hang"), "");
+            File.Delete(Path.Combine(dir, "bin/app.exe"));
+            var link = setup(new GCCBuild(), dir, root);
+            (link.PreprocessorDirectives, link.ToolBinariesTimeoutPeriod) = ("BASE=4", 500);
+            Assert.False(run(link));
+            Assert.Contains(engine(link).Errors, e => e.Message.Contains("failed to produce new output"));
+        }
     }
 }

@@ -22,7 +22,7 @@ namespace elteNo.Toolchains.C18
             if (Processor.ToLower().StartsWith("pic")) Processor = Processor.Substring(3, Processor.Length - 3);
             else if (Processor.ToLower().StartsWith("p")) Processor = Processor.Substring(1, Processor.Length - 1);
             string args = String.Empty;                        
-            includePaths = includePaths.Replace ("-I", "/i");            
+            includePaths = includePaths.Replace ("\"-I", "\"/i");            
             includePaths = includePaths + "/i\"" + System.IO.Path.Combine (ToolChainRoot, "h") + "\" ";
             args += "-p=" + Processor + " ";
             args += "\"" + sourceFile + "\" ";       
