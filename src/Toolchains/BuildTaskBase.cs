@@ -884,7 +884,7 @@ namespace elteNo.Toolchains
       psi.WorkingDirectory = workingDirectory;
 
       if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SetToolchainRootToPath")))
-    	  psi.EnvironmentVariables["PATH"] = Environment.GetEnvironmentVariable("PATH") + ";" + toolRoot ;
+    	  psi.EnvironmentVariables["PATH"] = Environment.GetEnvironmentVariable("PATH") + ENV_VAR_DELIMITER + toolRoot ;
 
       return psi;
     }
