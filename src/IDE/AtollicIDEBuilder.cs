@@ -186,11 +186,11 @@ eclipse.preferences.version=1
         private static string create_list_option_xml(List<string> entries, string padding)
         {
             StringBuilder sb = new StringBuilder();
-            foreach (string directive in entries)
-                if (directive.Contains(" "))
-                    sb.Append(padding + "<listOptionValue builtIn=\"false\" value=\"&quot;" + System.Security.SecurityElement.Escape(directive) + "&quot;\"/>" + Environment.NewLine);
+            foreach (string entry in entries)
+                if (entry.Contains(" "))
+                    sb.Append(padding + "<listOptionValue builtIn=\"false\" value=\"&quot;" + System.Security.SecurityElement.Escape(entry) + "&quot;\"/>" + Environment.NewLine);
                 else
-                    sb.Append(padding + "<listOptionValue builtIn=\"false\" value=\"" + System.Security.SecurityElement.Escape(directive) + "\"/>" + Environment.NewLine);
+                    sb.Append(padding + "<listOptionValue builtIn=\"false\" value=\"" + System.Security.SecurityElement.Escape(entry) + "\"/>" + Environment.NewLine);
             return sb.ToString();
         }
         #endregion
