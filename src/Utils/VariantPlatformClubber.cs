@@ -331,18 +331,18 @@ namespace elteNo.Utils
         /// </summary>
         private bool figure_out_cpus( string platform_name, ITaskItem platform_config, out string test_cpu, out string release_cpu)
         {
-            string value = platform_config.GetMetadata( "CPU" ).Trim();
+            string single_cpu = platform_config.GetMetadata( "CPU" ).Trim();
             test_cpu = platform_config.GetMetadata( "TestCPU" );
             release_cpu = platform_config.GetMetadata( "ReleaseCPU" );
 
-            if( (  !string.IsNullOrEmpty( value) && !string.IsNullOrEmpty( release_cpu) ) ||
-                ( (!string.IsNullOrEmpty( value) && !string.IsNullOrEmpty( test_cpu)) ) )
+            if( (  !string.IsNullOrEmpty( single_cpu) && !string.IsNullOrEmpty( release_cpu) ) ||
+                ( (!string.IsNullOrEmpty( single_cpu) && !string.IsNullOrEmpty( test_cpu)) ) )
             {
                 LogError( "'" + platform_name + "' platform cannot define CPU and ReleaseCPU or CPU and TestCPU simultaneously.") ;
                 return false ;
             }
 
-            if( string.IsNullOrEmpty( value ) )
+            if( string.IsNullOrEmpty( single_cpu ) )
             {
                 if( string.IsNullOrEmpty( release_cpu) )
                     release_cpu = test_cpu ;
@@ -352,7 +352,7 @@ namespace elteNo.Utils
 
             // Both CPUs can still be empty only if the platform gave no CPU key at all, which is
             // reported as an error.
-            if( string.IsNullOrEmpty( value ) )
+            if( string.IsNullOrEmpty( single_cpu ) )
             {
                 if( string.IsNullOrEmpty( release_cpu) )
                 {
@@ -367,8 +367,8 @@ namespace elteNo.Utils
             }
             else 
             {
-                test_cpu = value;
-                release_cpu = value ;
+                test_cpu = single_cpu;
+                release_cpu = single_cpu ;
             }
 
             return true;
