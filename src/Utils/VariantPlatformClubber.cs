@@ -609,16 +609,15 @@ namespace elteNo.Utils
             if( Platforms == null || Platforms.Length == 0 )
             {
                 TaskItem pl = new TaskItem( "_unknown_" ) ;     
-                ITaskItem vr = variant_config ;
 
-                if( !string.IsNullOrEmpty( vr.GetMetadata( "Platforms") ) )
+                if( !string.IsNullOrEmpty( variant_config.GetMetadata( "Platforms") ) )
                     throw new Exception("") ;
 
-                pl.SetMetadata( "CPU", vr.GetMetadata( "CPU" ) ) ;
-                pl.SetMetadata( "ReleaseCPU", vr.GetMetadata( "ReleaseCPU" ) ) ;
-                pl.SetMetadata( "TestCPU", vr.GetMetadata( "TestCPU" ) ) ;
-                pl.SetMetadata( "ToolChain", vr.GetMetadata( "ToolChain" ) ) ;
-                pl.SetMetadata( "ToolChainPath", vr.GetMetadata( "ToolChainPath" ) ) ;
+                pl.SetMetadata( "CPU", variant_config.GetMetadata( "CPU" ) ) ;
+                pl.SetMetadata( "ReleaseCPU", variant_config.GetMetadata( "ReleaseCPU" ) ) ;
+                pl.SetMetadata( "TestCPU", variant_config.GetMetadata( "TestCPU" ) ) ;
+                pl.SetMetadata( "ToolChain", variant_config.GetMetadata( "ToolChain" ) ) ;
+                pl.SetMetadata( "ToolChainPath", variant_config.GetMetadata( "ToolChainPath" ) ) ;
 
                 return pl ;
             }
