@@ -654,9 +654,9 @@ namespace elteNo
             Log.LogMessage(MessageImportance.High, output);
         }
 
-        private void write_output(string format, Object obj)
+        private void write_output(string format, Object arg)
         {
-            Log.LogMessage(MessageImportance.High, String.Format(format, obj));
+            Log.LogMessage(MessageImportance.High, String.Format(format, arg));
         }
 
         private char test_namespace_seperator = System.IO.Path.DirectorySeparatorChar;
@@ -666,9 +666,9 @@ namespace elteNo
 			throw new InvalidArgumentsException(output);
         }
 
-        private void abort_with_error(string format, object obj)
+        private void abort_with_error(string format, object arg)
         {
-			throw new InvalidArgumentsException(string.Format(format, obj));
+			throw new InvalidArgumentsException(string.Format(format, arg));
         }
         #endregion
 
