@@ -93,17 +93,17 @@ namespace elteNo.AutoMock
 				var jobs_completed = PollForJobsCompleted(artifacts_being_generated);
 
 				//process completed jobs, with or without errors
-				foreach (var job_completed_normally in jobs_completed)
+				foreach (var job_completed in jobs_completed)
 				{
-					if (job_completed_normally.ExitCode != 0 || (!string.IsNullOrEmpty(job_completed_normally.Output) && !string.IsNullOrWhiteSpace(job_completed_normally.Output)))
+					if (job_completed.ExitCode != 0 || (!string.IsNullOrEmpty(job_completed.Output) && !string.IsNullOrWhiteSpace(job_completed.Output)))
 					{
-						string file_name = job_completed_normally.SourceFile;
+						string file_name = job_completed.SourceFile;
 						int line_number = 1;
 						int column_number = 1;
-						string message = "<exit code: " + job_completed_normally.ExitCode + "> while generating " + ToolArtifactLabel + ": " + job_completed_normally.Output;
+						string message = "<exit code: " + job_completed.ExitCode + "> while generating " + ToolArtifactLabel + ": " + job_completed.Output;
 						LogError(file_name, line_number, column_number, message);
 						this.ErrorCount++;
-						File.Delete(job_completed_normally.OptionsFile); // forget the new metadata, so that the next build runs the tool again
+						File.Delete(job_completed.OptionsFile); // forget the new metadata, so that the next build runs the tool again
 					}
 				}
 

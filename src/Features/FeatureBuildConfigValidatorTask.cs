@@ -157,10 +157,10 @@ namespace elteNo.Features
             parse_defines(requested_imported_defines, all_options.FindOption(_import_defines_aliases));
         }
 
-        private static void parse_values_to_list(List<string> supported_variants, Option option)
+        private static void parse_values_to_list(List<string> values_list, Option option)
         {
             if(option != null)
-                supported_variants.AddRange(option.ValuesDowncased);
+                values_list.AddRange(option.ValuesDowncased);
         }
 
         private static void parse_defines(List<Define> defines_list, Option option)

@@ -30,10 +30,10 @@ namespace elteNo.Helpers
             
             try
             {
-                string proceessed_metadata = SearchMetadataFromEncodedMetadataBlocks();
+                string processed_metadata = SearchMetadataFromEncodedMetadataBlocks();
                 string file_relative_path = Path.GetDirectoryName(File);
 
-                FoundMetaData = RawMetaDataChunks.Length == 0 ? "" : " " + proceessed_metadata;
+                FoundMetaData = RawMetaDataChunks.Length == 0 ? "" : " " + processed_metadata;
 
                 if (!string.IsNullOrEmpty(file_relative_path))
                 {

@@ -134,10 +134,10 @@ namespace elteNo.TestFixtures
 
         private static int GetInteger(ITaskItem target, string metadata)
         {
-            int gtp = 0;
-            string retval = target.GetMetadata(metadata);
-            int.TryParse(retval, out gtp);
-            return gtp;
+            int value = 0;
+            string metadata_value = target.GetMetadata(metadata);
+            int.TryParse(metadata_value, out value);
+            return value;
         }
         
         private void LogMessage(String message, MessageImportance importance)
