@@ -159,7 +159,6 @@ namespace elteNo
                 return feature.FeatureFile;
             else if (feature.IsMetaFilePresent)
             {
-                string meta_script_source_file = feature.MetaFile;
                 string target_feature_file = get_file_name(OutputFolder, feature.Name);
 
                 var namespace_path = get_namespace_dirs(OutputFolder, feature.Name);

@@ -25,7 +25,6 @@ namespace elteNo.Helpers
 
         public override bool Execute()
         {
-            CFileParser parser = new CFileParser(new OptionParser());
             FoundMetaData = "";
             
             try

@@ -20,8 +20,6 @@ namespace elteNo.Helpers
 
         public override bool Execute()
         {
-            CFileParser parser = new CFileParser(new OptionParser());
-
             FoundMetaData = "";
 
             try
